@@ -1,6 +1,4 @@
 using System.Linq;
-using Galreren.Utilities.Colors;
-using Galreren.Utilities.Storage;
 using Newtonsoft.Json;
 
 namespace FenneVel.Meshes

@@ -161,13 +161,13 @@ namespace FenneVel.Meshes
         }
     }
 
-    public class GraphicMeshHeJsonConverter : GraphicMeshGenericJsonConverter<DCEL.MeshVertexHe, DCEL.MeshFaceHe, DCEL.MeshEdgeHe, Geometry.Collections.MeshBaseList<DCEL.MeshVertexHe>, Geometry.Collections.MeshBaseList<DCEL.MeshFaceHe>, Geometry.Collections.MeshBaseList<DCEL.MeshEdgeHe>, DCEL.MeshHe>
+    public class GraphicMeshHeJsonConverter : GraphicMeshGenericJsonConverter<DCEL.MeshVertexHe, DCEL.MeshFaceHe, DCEL.MeshEdgeHe, Collections.MeshBaseLinkedList<DCEL.MeshVertexHe>, Collections.MeshBaseLinkedList<DCEL.MeshFaceHe>, Collections.MeshBaseLinkedList<DCEL.MeshEdgeHe>, DCEL.MeshHe>
     {
 
     }
 
 
-    public class GraphicMeshJsonConverter : GraphicMeshGenericJsonConverter<MeshVertex, MeshFace, MeshEdge, Geometry.Collections.MeshBaseCollection<MeshVertex>, Geometry.Collections.MeshBaseCollection<MeshFace>, Geometry.Collections.MeshBaseCollection<MeshEdge>, Mesh>
+    public class GraphicMeshJsonConverter : GraphicMeshGenericJsonConverter<MeshVertex, MeshFace, MeshEdge, Collections.MeshBaseCollection<MeshVertex>, Collections.MeshBaseCollection<MeshFace>, Collections.MeshBaseCollection<MeshEdge>, Mesh>
     {
 
     }

@@ -1,7 +1,6 @@
 using FenneVel.BVH;
 using FenneVel.Collections;
 using FenneVel.Meshes.DCEL;
-using Galreren.Utilities;
 using Galreren.Utilities.Extensions;
 using Galreren.Utilities.Maths;
 using System;

@@ -394,12 +394,12 @@ namespace FenneVel.Meshes.DCEL
                         var ap2 = (Point2d)vertB.Point;
                         var ap3 = (Point2d)vertC.Point;
                         var ap4 = (Point2d)vertF.Point;
-                        distance1 = MeshGeneric<MeshVertexHe, MeshFaceHe, MeshEdgeHe, MeshBaseList<MeshVertexHe>, MeshBaseList<MeshFaceHe>, MeshBaseList<MeshEdgeHe>>.GetFaceDistortion2D(ap1, ap2, ap3, ap4);
+                        distance1 = MeshGeneric<MeshVertexHe, MeshFaceHe, MeshEdgeHe, MeshBaseLinkedList<MeshVertexHe>, MeshBaseLinkedList<MeshFaceHe>, MeshBaseLinkedList<MeshEdgeHe>>.GetFaceDistortion2D(ap1, ap2, ap3, ap4);
                         ap1 = (Point2d)vertA.Point;
                         ap2 = (Point2d)vertB.Point;
                         ap3 = (Point2d)vertD.Point;
                         ap4 = (Point2d)vertC.Point;
-                        distance2 = MeshGeneric<MeshVertexHe, MeshFaceHe, MeshEdgeHe, MeshBaseList<MeshVertexHe>, MeshBaseList<MeshFaceHe>, MeshBaseList<MeshEdgeHe>>.GetFaceDistortion2D(ap1, ap2, ap3, ap4);
+                        distance2 = MeshGeneric<MeshVertexHe, MeshFaceHe, MeshEdgeHe, MeshBaseLinkedList<MeshVertexHe>, MeshBaseLinkedList<MeshFaceHe>, MeshBaseLinkedList<MeshEdgeHe>>.GetFaceDistortion2D(ap1, ap2, ap3, ap4);
                         // When both merges are allowed, the quad with the larger distortion value
                         // is kept.
                         if (distance1 >= distance2) // It depends from the configuration

@@ -1,5 +1,4 @@
 using FenneVel.Collections;
-using FenneVel.Utilities;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -149,9 +148,9 @@ namespace FenneVel.Meshes.DCEL
             if (a != null)
             {
                 if (a.Length == 3)
-                    return MeshT4Factory.GetTriangleFaceQuality(a[0].Point, a[1].Point, a[2].Point);
+                    return MeshHe.GetTriangleFaceQuality(a[0].Point, a[1].Point, a[2].Point);
                 else if (a.Length == 4)
-                    return MeshT4Factory.GetQuadrangleFaceQuality(a[0].Point, a[1].Point, a[2].Point, a[3].Point);
+                    return MeshHe.GetQuadrangleFaceQuality(a[0].Point, a[1].Point, a[2].Point, a[3].Point);
             }
             return 0;
         }
@@ -166,7 +165,7 @@ namespace FenneVel.Meshes.DCEL
             {
                 Point2d p1, p2, p3, p4;
                 p1 = (Point2d)a[0].Point; p2 = (Point2d)a[1].Point; p3 = (Point2d)a[2].Point; p4 = (Point2d)a[3].Point;
-                return MeshT4Factory.GetFaceDistortion2D(p1, p2, p3, p4);
+                return MeshHe.GetFaceDistortion2D(p1, p2, p3, p4);
             }
             return 1;
         }

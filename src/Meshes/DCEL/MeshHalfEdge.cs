@@ -194,6 +194,8 @@ namespace FenneVel.Meshes.DCEL
 
         /// <summary>Sets the incidental face.</summary>.
         /// <param name="incidentFace">The incidental face.</param>.
+        internal void SetOrigin(in MeshVertexHe origin, Point3d destinationPoint, Vector3d orthogonalDirection) => throw new NotImplementedException();
+
         public void SetIncidentFace(in MeshFaceHe incidentFace)
         {
             // The face is pointed at this half edge first so that later walks from the face start

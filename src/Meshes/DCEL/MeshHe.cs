@@ -1,15 +1,12 @@
-using FenneVel.Algorithms;
-using FenneVel.Meshes.BVH;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FenneVel.Utils;
 using FenneVel.Collections;
 
 namespace FenneVel.Meshes.DCEL
 {
     [Serializable]
-    public partial class MeshHe : MeshGeneric<MeshVertexHe, MeshFaceHe, MeshEdgeHe, MeshBaseList<MeshVertexHe>, MeshBaseList<MeshFaceHe>, MeshBaseList<MeshEdgeHe>>,
+    public partial class MeshHe : MeshGeneric<MeshVertexHe, MeshFaceHe, MeshEdgeHe, MeshBaseLinkedList<MeshVertexHe>, MeshBaseLinkedList<MeshFaceHe>, MeshBaseLinkedList<MeshEdgeHe>>,
         ICloneable, System.Runtime.Serialization.ISerializable
     {
         public class GenerateMeshStatus : GenericGenerateMeshStatus

@@ -4,9 +4,9 @@ using MathNet.Numerics.Statistics;
 namespace FenneVel.Meshes.DCEL
 {
     using MeshGenericHe = MeshGeneric<MeshVertexHe, MeshFaceHe, MeshEdgeHe,
-        FenneVel.Collections.MeshBaseList<MeshVertexHe>,
-        FenneVel.Collections.MeshBaseList<MeshFaceHe>,
-        FenneVel.Collections.MeshBaseList<MeshEdgeHe>>;
+        FenneVel.Collections.MeshBaseLinkedList<MeshVertexHe>,
+        FenneVel.Collections.MeshBaseLinkedList<MeshFaceHe>,
+        FenneVel.Collections.MeshBaseLinkedList<MeshEdgeHe>>;
 
     public class QuadMeshQualityEnhancement
     {

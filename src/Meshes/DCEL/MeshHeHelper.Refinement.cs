@@ -1,0 +1,15 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using FenneVel.Collections;
+using FenneVel.Meshes;
+using FenneVel.Meshes.DCEL;
+
+namespace FenneVel.Meshes.DCEL
+{
+    public partial class MeshHeHelper
+    {
+        private static void AddVerticesInCircumcircle(Shape2d shape, MeshHe mesh, MeshGenerateOptions options) => throw new NotImplementedException();
+    }
+}
