@@ -1,17 +1,15 @@
-using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Runtime.Serialization;
-using FenneVel.Collections;
-using FenneVel.Meshes;
-using FenneVel.Meshes.DCEL;
+using System.Runtime.CompilerServices;
 
 namespace FenneVel
 {
+    /// <summary>
+    /// Compares by reference identity, whatever Equals the type overrides.
+    /// </summary>
     public class ReferenceComparer<T> : IEqualityComparer<T> where T : class
     {
-        public ReferenceComparer() { }
-        public bool Equals(T x, T y) => throw new NotImplementedException();
-        public int GetHashCode(T obj) => throw new NotImplementedException();
+        public bool Equals(T x, T y) => ReferenceEquals(x, y);
+
+        public int GetHashCode(T obj) => RuntimeHelpers.GetHashCode(obj);
     }
 }

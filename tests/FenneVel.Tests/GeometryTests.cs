@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using FenneVel;
+using FenneVel.Collections;
+using FenneVel.Meshes.DCEL;
+using FenneVel.SpatialHash;
 using Xunit;
 
 namespace FenneVel.Tests
@@ -7,7 +12,60 @@ namespace FenneVel.Tests
     public class GeometryTests
     {
         [Fact]
-        public void Vector3d_CrossAndDotProducts()
+        public void Job1_IntervalBoxes_UnionDifferenceIntersection()
+        {
+            var a = new BoundingBox1d(0, 10);
+            var b = new BoundingBox1d(3, 5);
+            Assert.Equal(5.0, a.Center());
+
+            var difference = BoundingBox1d.GetDifference(a, b, 1.0);
+            Assert.Equal(new[] { (5.0, 10.0), (0.0, 3.0) }, difference.Select(x => (x.Min, x.Max)));
+
+            var union = BoundingBox1d.GetUnion(new BoundingBox1d(0, 1), new BoundingBox1d(1, 2));
+            Assert.Equal((0.0, 2.0), (union.Single().Min, union.Single().Max));
+
+            Assert.Null(BoundingBox1d.GetIntersection(new BoundingBox1d(0, 2), new BoundingBox1d(1, 5), 1.5));
+        }
+
+        [Fact]
+        public void Job2_Box2d_UpdateOffsetMoveCloneEquality()
+        {
+            var box = new BoundingBox2d();
+            box.Update(new[] { new Point2d(1, 1), new Point2d(5, 2), new Point2d(3, 9) });
+            Assert.Equal(new Point2d(1, 1), box.Min);
+            Assert.Equal(new Point2d(5, 9), box.Max);
+            Assert.True(box.IsPointInside(new Point2d(3, 5), 0.0));
+            Assert.False(box.IsPointInside(new Point2d(6, 5), 0.1));
+
+            var copy = (BoundingBox2d)box.Clone();
+            Assert.Equal(box, copy);
+
+            // Width 4 is shorter than twice the shrink: X collapses to the centre line.
+            copy.Offset(-3);
+            Assert.Equal(new Point2d(3, 4), copy.Min);
+            Assert.Equal(new Point2d(3, 6), copy.Max);
+            Assert.NotEqual(box, copy);
+            Assert.Equal(new Point2d(1, 1), box.Min);
+
+            box.Move(new Vector2d(1, -1));
+            Assert.Equal(new Point2d(2, 0), box.Min);
+        }
+
+        [Fact]
+        public void Job2_Box2d_ResetKeepsNoSharedOrigin()
+        {
+            // Reset stores Point2d.Origin in both corners and Update moves them in place.
+            var first = new BoundingBox2d();
+            first.Update(2, 3);
+            first.Update(-1, -1);
+            var second = new BoundingBox2d();
+            Assert.Equal(Point2d.Origin, second.Min);
+            Assert.Equal(new Point2d(-1, -1), first.Min);
+            Assert.Equal(new Point2d(2, 3), first.Max);
+        }
+
+        [Fact]
+        public void Job5_Vectors_ProductsAnglesAndEquality()
         {
             var x = Vector3d.XAxis;
             var y = Vector3d.YAxis;
@@ -15,6 +73,61 @@ namespace FenneVel.Tests
             Assert.Equal(0.0, x * y);
             Assert.Equal(Math.PI / 2, x.AngleTo(y), 12);
             Assert.True(-(y ^ x) == Vector3d.ZAxis);
+            Assert.True(new Vector3d(1, 1e-5, 0) == x);
+
+            var v = new Vector3d(3, 4, 0);
+            var unit = Vector3d.Unitize(v);
+            Assert.Equal(5.0, v.Length);
+            Assert.Equal(1.0, unit.Length, 12);
+
+            var f = new Vector3dF(1, 2, 3);
+            Assert.Equal(new Vector3dF(-1, 2, -1), f ^ new Vector3dF(1, 1, 1));
+            Assert.Equal(6f, f * new Vector3dF(1, 1, 1));
+        }
+
+        [Fact]
+        public void Job6_HashMap_NearbyAndNearestPoint()
+        {
+            var map = new HashMap2d<Point2d>(1.0);
+            var points = new[] { new Point2d(0.5, 0.5), new Point2d(3.2, 0.1), new Point2d(-2.5, -2.5) };
+            foreach (var p in points)
+                map.AddPoint(p);
+
+            // The query cell is empty, so the first non-empty ring answers.
+            var target = new Point2d(2.6, 0.4);
+            var nearby = map.GetNearbyPoints(target);
+            Assert.Contains(points[1], nearby);
+            Assert.DoesNotContain(points[2], nearby);
+            Assert.Same(points[1], HashMap2d<Point2d>.GetNearestPoint(points, target));
+        }
+
+        [Fact]
+        public void Job7_PointSets_SortCentreArea()
+        {
+            var square = new List<Point2d> { new Point2d(0, 0), new Point2d(0, 2), new Point2d(2, 2), new Point2d(2, 0) };
+            Assert.Equal(-4.0, square.Area());
+            Assert.Equal(new Point2d(1, 1), square.Center());
+
+            var ccw = new List<Point2d> { new Point2d(0, 0), new Point2d(2, 0), new Point2d(2, 2), new Point2d(0, 2) };
+            var sorted = ccw.SortClockwise().ToList();
+            Assert.Equal(new Point2d(0, 0), sorted[0]);
+            Assert.Equal(new Point2d(0, 2), sorted[1]);
+            Assert.Equal(-4.0, sorted.Area());
+        }
+
+        [Fact]
+        public void Job25_AngleComparer_OrdersByTurnAroundAxis()
+        {
+            var x = Vector3d.XAxis;
+            var y = Vector3d.YAxis;
+            Assert.Equal(-1, new AngleComparer().Compare(x, y));
+            Assert.Equal(1, new AngleComparer(null, true).Compare(x, y));
+            // Seen from -Z the same turn is clockwise.
+            Assert.Equal(1, new AngleComparer(-Vector3d.ZAxis).Compare(x, y));
+            // Around +X, Y turns into Z counter-clockwise.
+            Assert.Equal(-1, new AngleComparer(Vector3d.XAxis).Compare(y, Vector3d.ZAxis));
+            // Vectors pointing the same way are ordered by length.
+            Assert.Equal(1, new AngleComparer().Compare(new Vector3d(2, 0, 0), x));
         }
     }
 }
