@@ -1,6 +1,7 @@
 using FenneVel.SpatialHash;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace FenneVel.Meshes.DCEL
 {
@@ -8,26 +9,18 @@ namespace FenneVel.Meshes.DCEL
     {
         /// <summary>
         /// Delaunay refinement of a constrained triangle mesh: the circumcentre of every triangle
-        /// whose circumradius exceeds the mesh size, or whose smallest angle (radians) is below
-        /// options.MinAngle when that is above zero, is inserted as InsertVertex does, largest
-        /// triangles first, until no triangle qualifies or the mesh holds options.MaxVerticesCount
-        /// vertices. A circumradius of at most the mesh size keeps every edge under twice the mesh
-        /// size. A triangle whose circumcentre lies outside the shape, in a hole, too close to a
-        /// vertex or within the diametral circle of a boundary or internal boundary edge is left
-        /// as it is, so those edges stay whole.
+        /// whose circumradius exceeds MeshSize / sqrt(2), or whose smallest angle (radians) is
+        /// below options.MinAngle when that is above zero, is inserted as InsertVertex does,
+        /// largest circumcircles first, until no triangle qualifies or the mesh holds
+        /// options.MaxVerticesCount vertices. The bound on the circumradius keeps every edge of an
+        /// accepted triangle within sqrt(2) * MeshSize, about MeshSize on average.
+        /// A centre inside the diametral circle of a boundary or internal boundary edge is not
+        /// inserted: an edge longer than MeshSize is split at its middle instead (both halves keep
+        /// its mark) and the triangle is tried again; a shorter one stays whole, as do the
+        /// triangles whose centre falls outside the shape, in a hole or too close to a vertex.
         /// </summary>
         private static void AddVerticesInCircumcircle(Shape2d shape, MeshHe mesh, MeshGenerateOptions options)
         {
-            if (mesh.Faces.Count == 0)
-                return;
-
-            BoundingBox2d bbox = new BoundingBox2d();
-            bbox.Update(shape.Fill2d.Points);
-            // Cells of about one mesh size keep the start vertex of each insertion close by.
-            var grid = new HashMap2d<MeshVertexHe>(Math.Min(options.MeshSize, bbox.Diagonal * 0.25));
-            foreach (MeshVertexHe v in mesh.Vertices)
-                grid.AddPoint(v);
-
             // Larger circumcircles come out first; a face is queued again each time an insertion
             // changes it, so entries are checked against the face as it is when they come out.
             var queue = new PriorityQueue<MeshFaceHe, double>();
@@ -36,14 +29,35 @@ namespace FenneVel.Meshes.DCEL
 
             while (mesh.Vertices.Count < options.MaxVerticesCount && queue.TryDequeue(out MeshFaceHe face, out _))
             {
-                if (!IsRefinable(face, options, out Circle2d circumcircle) || !CanInsertCircumcentre(shape, mesh, face, circumcircle, options))
+                if (!IsRefinable(face, options, out Circle2d circumcircle))
                     continue;
-
-                int verticesCount = mesh.Vertices.Count;
-                InsertVertex(mesh, grid, circumcircle.Center, Mark.Free, out MeshVertexHe vertex);
-                // InsertVertex returns the existing vertex when the centre falls on one.
-                if (mesh.Vertices.Count == verticesCount)
-                    continue;
+                Point2d centre = circumcircle.Center;
+                MeshFaceHe containingFace = FindContainingFace2d(mesh, face, centre);
+                MeshVertexHe vertex;
+                if (!CanInsertCircumcentre(shape, containingFace, circumcircle, options, out MeshEdgeHe encroachedEdge))
+                {
+                    if (encroachedEdge == null || encroachedEdge.Length <= options.MeshSize)
+                        continue;
+                    vertex = new MeshVertexHe(0.5 * (encroachedEdge.Origin.Point + encroachedEdge.Destination.Point), encroachedEdge.MarkEdge);
+                    mesh.DivideEdgeInVertex(encroachedEdge, vertex);
+                    TriaMeshQualityEnhancement.EdgesSwappingAroundVertex(vertex);
+                    EnqueueIfRefinable(queue, face, options);
+                }
+                else
+                {
+                    // InsertVertex starts from the nearest vertex of the grid it is given: with
+                    // the corners of the face just found it finds that face again at once, where
+                    // a walk from elsewhere could run into a hole.
+                    MeshVertexHe[] corners = containingFace.GetVertices();
+                    var grid = new HashMap2d<MeshVertexHe>(corners.Max(c => MeshHelper.Distance(c, centre)));
+                    foreach (MeshVertexHe corner in corners)
+                        grid.AddPoint(corner);
+                    int verticesCount = mesh.Vertices.Count;
+                    InsertVertex(mesh, grid, centre, Mark.Free, out vertex);
+                    // InsertVertex returns the existing vertex when the centre falls on one.
+                    if (mesh.Vertices.Count == verticesCount)
+                        continue;
+                }
 
                 // Splitting and swapping only change faces around the new vertex.
                 foreach (MeshFaceHe changed in vertex.GetAllAroundFacesEnumerator())
@@ -67,36 +81,41 @@ namespace FenneVel.Meshes.DCEL
             // A degenerate triangle has no finite circumcircle and is not refined.
             if (double.IsNaN(circumcircle.Radius) || double.IsInfinity(circumcircle.Radius))
                 return false;
-            return circumcircle.Radius > options.MeshSize
+            return circumcircle.Radius > options.MeshSize / Math.Sqrt(2.0)
                 || (options.MinAngle > 0 && MeshHelper.GetMinAngle(v[0], v[1], v[2]) < options.MinAngle);
         }
 
         /// <summary>
-        /// The centre must be inside the shape and reached by walking the faces from the triangle,
-        /// which never leads into a hole. It is refused within half the circumradius of a vertex of
-        /// the face that holds it (only possible where the mesh is not Delaunay) and inside the
-        /// diametral circle of a kept edge of that face, which also keeps it off such an edge.
+        /// The centre must lie in a face reached by walking from the triangle (a walk that meets a
+        /// border or a hole stops with none) and inside the shape. It is refused within half the
+        /// circumradius of a corner of that face, which only happens where the mesh is not
+        /// Delaunay, and inside the diametral circle of a kept edge of that face, which is then
+        /// returned as encroachedEdge.
         /// </summary>
-        private static bool CanInsertCircumcentre(Shape2d shape, MeshHe mesh, MeshFaceHe face, Circle2d circumcircle, MeshGenerateOptions options)
+        private static bool CanInsertCircumcentre(Shape2d shape, MeshFaceHe containingFace, Circle2d circumcircle, MeshGenerateOptions options, out MeshEdgeHe encroachedEdge)
         {
-            Point2d centre = circumcircle.Center;
-            if (!shape.IsPointInside(centre, options.GeometryDistanceTolerance))
-                return false;
-            MeshFaceHe containingFace = FindContainingFace2d(mesh, face, centre);
+            encroachedEdge = null;
             if (containingFace == null)
                 return false;
+            Point2d centre = circumcircle.Center;
             foreach (MeshHalfEdge he in containingFace.GetAllHalfEdgeAroundFaceEnumerator())
             {
-                if (MeshHelper.Distance(he.Origin, centre) < 0.5 * circumcircle.Radius)
-                    return false;
                 if (!he.Edge.IsFree)
                 {
                     Point2d middle = (Point2d)((he.Origin.Point + he.Destination.Point) * 0.5);
                     if (MeshHelper.Distance(middle, centre) < 0.5 * he.Edge.Length)
+                    {
+                        encroachedEdge = he.Edge;
                         return false;
+                    }
                 }
             }
-            return true;
+            foreach (MeshVertexHe corner in containingFace.GetVertices())
+            {
+                if (MeshHelper.Distance(corner, centre) < 0.5 * circumcircle.Radius)
+                    return false;
+            }
+            return shape.IsPointInside(centre, options.GeometryDistanceTolerance);
         }
     }
 }
