@@ -518,6 +518,14 @@ namespace FenneVel.Meshes.DCEL
                             centroid,
                             curr.Destination.Point,
                             curr.Next.Destination.Point);
+
+                        // The quality ignores orientation, so a triangle turned over at the
+                        // centroid is refused here as a folded quad is below.
+                        if (MeshHelper.TriangleArea2d(centroid, curr.Destination.Point, curr.Next.Destination.Point) <= 0)
+                        {
+                            returnn = true;
+                            break;
+                        }
                     }
                     else
                     {
