@@ -406,6 +406,13 @@ namespace FenneVel.Meshes.DCEL
                     }
                 }
             }
+            // A face bounded by marked edges only, such as a hole of three vertices, has no free
+            // edge to test, so the faces left are tested by their centroid.
+            foreach (MeshFaceHe face in mainMesh.Faces.AsEnumerable().Reverse())
+            {
+                if (!shape.IsPointInside((Point2d)face.GetCentroid(), geometryDistanceTolerance))
+                    mainMesh.RemoveFace(face);
+            }
 
             // remove lost edges
             foreach (var edge in mainMesh.Edges.AsEnumerable().Reverse())
