@@ -15,9 +15,10 @@ namespace FenneVel.Meshes.DCEL
         /// options.MaxVerticesCount vertices. The bound on the circumradius keeps every edge of an
         /// accepted triangle within sqrt(2) * MeshSize, about MeshSize on average.
         /// A centre inside the diametral circle of a boundary or internal boundary edge is not
-        /// inserted: an edge longer than MeshSize is split at its middle instead (both halves keep
-        /// its mark) and the triangle is tried again; a shorter one stays whole, as do the
-        /// triangles whose centre falls outside the shape, in a hole or too close to a vertex.
+        /// inserted: an edge longer than sqrt(2) * MeshSize, which no accepted triangle can have,
+        /// is split at its middle instead (both halves keep its mark) and the triangle is tried
+        /// again; a shorter one stays whole, as do the triangles whose centre falls outside the
+        /// shape, in a hole or too close to a vertex.
         /// </summary>
         private static void AddVerticesInCircumcircle(Shape2d shape, MeshHe mesh, MeshGenerateOptions options)
         {
@@ -36,7 +37,7 @@ namespace FenneVel.Meshes.DCEL
                 MeshVertexHe vertex;
                 if (!CanInsertCircumcentre(shape, containingFace, circumcircle, options, out MeshEdgeHe encroachedEdge))
                 {
-                    if (encroachedEdge == null || encroachedEdge.Length <= options.MeshSize)
+                    if (encroachedEdge == null || encroachedEdge.Length <= Math.Sqrt(2.0) * options.MeshSize)
                         continue;
                     vertex = new MeshVertexHe(0.5 * (encroachedEdge.Origin.Point + encroachedEdge.Destination.Point), encroachedEdge.MarkEdge);
                     mesh.DivideEdgeInVertex(encroachedEdge, vertex);
