@@ -30,12 +30,12 @@ namespace FenneVel.Meshes.DCEL
 
             while (mesh.Vertices.Count < options.MaxVerticesCount && queue.TryDequeue(out MeshFaceHe face, out _))
             {
-                if (!IsRefinable(face, options, out Circle2d circumcircle))
+                if (!IsRefinable(face, options, out Circle2d circumcircle, out double clearance))
                     continue;
                 Point2d centre = circumcircle.Center;
                 MeshFaceHe containingFace = FindContainingFace2d(mesh, face, centre);
                 MeshVertexHe vertex;
-                if (!CanInsertCircumcentre(shape, containingFace, circumcircle, options, out MeshEdgeHe encroachedEdge))
+                if (!CanInsertCircumcentre(shape, containingFace, centre, clearance, options, out MeshEdgeHe encroachedEdge))
                 {
                     if (encroachedEdge == null || encroachedEdge.Length <= Math.Sqrt(2.0) * options.MeshSize)
                         continue;
@@ -68,13 +68,21 @@ namespace FenneVel.Meshes.DCEL
 
         private static void EnqueueIfRefinable(PriorityQueue<MeshFaceHe, double> queue, MeshFaceHe face, MeshGenerateOptions options)
         {
-            if (IsRefinable(face, options, out Circle2d circumcircle))
+            if (IsRefinable(face, options, out Circle2d circumcircle, out _))
                 queue.Enqueue(face, -circumcircle.Radius);
         }
 
-        private static bool IsRefinable(MeshFaceHe face, MeshGenerateOptions options, out Circle2d circumcircle)
+        /// <summary>
+        /// clearance is the least distance from the centre to the vertices around it: half the
+        /// circumradius for a triangle too large, the shortest edge for one only too sharp. The
+        /// latter keeps angle refinement from making ever shorter edges; it lets through the
+        /// triangles under 30 degrees, whose circumradius exceeds their shortest edge, so angles
+        /// much above that may not be reached.
+        /// </summary>
+        private static bool IsRefinable(MeshFaceHe face, MeshGenerateOptions options, out Circle2d circumcircle, out double clearance)
         {
             circumcircle = null;
+            clearance = 0;
             if (face.He == null || !face.IsTriangle)
                 return false;
             MeshVertexHe[] v = face.GetVertices();
@@ -82,23 +90,26 @@ namespace FenneVel.Meshes.DCEL
             // A degenerate triangle has no finite circumcircle and is not refined.
             if (double.IsNaN(circumcircle.Radius) || double.IsInfinity(circumcircle.Radius))
                 return false;
-            return circumcircle.Radius > options.MeshSize / Math.Sqrt(2.0)
-                || (options.MinAngle > 0 && MeshHelper.GetMinAngle(v[0], v[1], v[2]) < options.MinAngle);
+            if (circumcircle.Radius > options.MeshSize / Math.Sqrt(2.0))
+            {
+                clearance = 0.5 * circumcircle.Radius;
+                return true;
+            }
+            clearance = Math.Min(MeshHelper.Distance(v[0], v[1]), Math.Min(MeshHelper.Distance(v[1], v[2]), MeshHelper.Distance(v[2], v[0])));
+            return options.MinAngle > 0 && MeshHelper.GetMinAngle(v[0], v[1], v[2]) < options.MinAngle;
         }
 
         /// <summary>
         /// The centre must lie in a face reached by walking from the triangle (a walk that meets a
-        /// border or a hole stops with none) and inside the shape. It is refused within half the
-        /// circumradius of a corner of that face, which only happens where the mesh is not
-        /// Delaunay, and inside the diametral circle of a kept edge of that face, which is then
-        /// returned as encroachedEdge.
+        /// border or a hole stops with none) and inside the shape. It is refused nearer than
+        /// clearance to a corner of that face and inside the diametral circle of a kept edge of
+        /// that face, which is then returned as encroachedEdge.
         /// </summary>
-        private static bool CanInsertCircumcentre(Shape2d shape, MeshFaceHe containingFace, Circle2d circumcircle, MeshGenerateOptions options, out MeshEdgeHe encroachedEdge)
+        private static bool CanInsertCircumcentre(Shape2d shape, MeshFaceHe containingFace, Point2d centre, double clearance, MeshGenerateOptions options, out MeshEdgeHe encroachedEdge)
         {
             encroachedEdge = null;
             if (containingFace == null)
                 return false;
-            Point2d centre = circumcircle.Center;
             foreach (MeshHalfEdge he in containingFace.GetAllHalfEdgeAroundFaceEnumerator())
             {
                 if (!he.Edge.IsFree)
@@ -113,7 +124,7 @@ namespace FenneVel.Meshes.DCEL
             }
             foreach (MeshVertexHe corner in containingFace.GetVertices())
             {
-                if (MeshHelper.Distance(corner, centre) < 0.5 * circumcircle.Radius)
+                if (MeshHelper.Distance(corner, centre) < clearance)
                     return false;
             }
             return shape.IsPointInside(centre, options.GeometryDistanceTolerance);
