@@ -1,24 +1,91 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Runtime.Serialization;
-using FenneVel.Collections;
-using FenneVel.Meshes;
-using FenneVel.Meshes.DCEL;
 
 namespace FenneVel
 {
+    /// <summary>
+    /// 2D polygon: a closed loop of points stored without a repeated closing point.
+    /// </summary>
     public class Polygon2d : IEnumerable<Point2d>
     {
-        public Polygon2d() { }
-        public Polygon2d(Point2d[] points) { }
-        public Polygon2d(double diameter, int numberOfEdges, Point2d center) { }
+        public Polygon2d()
+        {
+            Points = Array.Empty<Point2d>();
+        }
+
+        /// <summary>
+        /// Polygon with these vertices; the array is kept, not copied.
+        /// </summary>
+        public Polygon2d(Point2d[] points)
+        {
+            Points = points;
+        }
+
+        /// <summary>
+        /// Regular polygon with numberOfEdges vertices on the circle of the given diameter around
+        /// center, counter-clockwise, the first vertex on the +X side of center.
+        /// </summary>
+        public Polygon2d(double diameter, int numberOfEdges, Point2d center)
+        {
+            double radius = diameter / 2.0;
+            Points = new Point2d[numberOfEdges];
+            for (int i = 0; i < numberOfEdges; i++)
+            {
+                double angle = 2.0 * Math.PI * i / numberOfEdges;
+                Points[i] = new Point2d(center.X + radius * Math.Cos(angle), center.Y + radius * Math.Sin(angle));
+            }
+        }
+
         public Point2d[] Points { get; set; }
-        public int Count { get; }
-        public Point2d this[int index] => throw new NotImplementedException();
-        public double GetSignedArea() => throw new NotImplementedException();
-        public bool IsPointInside(Point2d point, double tolerance) => throw new NotImplementedException();
-        public IEnumerator<Point2d> GetEnumerator() => throw new NotImplementedException();
-        IEnumerator IEnumerable.GetEnumerator() => throw new NotImplementedException();
+
+        public int Count => Points.Length;
+
+        public Point2d this[int index] => Points[index];
+
+        /// <summary>
+        /// Shoelace area, positive when the loop runs counter-clockwise.
+        /// </summary>
+        public double GetSignedArea()
+        {
+            double area = 0.0;
+            for (int i = 0; i < Points.Length; i++)
+            {
+                Point2d p = Points[i];
+                Point2d q = Points[(i + 1) % Points.Length];
+                area += p.X * q.Y - q.X * p.Y;
+            }
+            return 0.5 * area;
+        }
+
+        /// <summary>
+        /// True if point is inside the loop (even-odd rule) or within tolerance of its boundary.
+        /// </summary>
+        public bool IsPointInside(Point2d point, double tolerance)
+        {
+            bool inside = false;
+            for (int i = 0, j = Points.Length - 1; i < Points.Length; j = i++)
+            {
+                Point2d a = Points[j];
+                Point2d b = Points[i];
+                if (new Line2d(a, b).IsPointOnLine(point, tolerance))
+                    return true;
+                // Crossing test of the horizontal ray from point towards +X.
+                if ((a.Y > point.Y) != (b.Y > point.Y) &&
+                    point.X < a.X + (point.Y - a.Y) * (b.X - a.X) / (b.Y - a.Y))
+                    inside = !inside;
+            }
+            return inside;
+        }
+
+        public IEnumerator<Point2d> GetEnumerator()
+        {
+            return ((IEnumerable<Point2d>)Points).GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
     }
 }
