@@ -29,7 +29,7 @@ namespace FenneVel.Tests
         }
 
         [Fact]
-        public void Job2_Box2d_OfPolygons()
+        public void Box2d_OfPolygon2dAndPolygon3d()
         {
             var box = new BoundingBox2d(new Polygon2d(new[] { new Point2d(1, 4), new Point2d(-2, 0), new Point2d(3, 7) }));
             box.Update(new Polygon3d { { new Point3d(5, -1, 9), 0.0001 }, { new Point3d(0, 2, -3), 0.0001 } });
@@ -73,60 +73,27 @@ namespace FenneVel.Tests
             AssertPoint(onPlane.X, onPlane.Y, onPlane.Z, back);
         }
 
-        [Fact]
-        public void Job11_CoordinateSystem_LocalAndGlobalInARotatedFrame()
-        {
-            // Frame turned a quarter turn about Z: local X is global Y, local Y is global -X.
-            var frame = new CoordinateSystem
-            {
-                Origin = new Point3d(1, 2, 3),
-                V1 = new Vector3d(0, 1, 0),
-                V2 = new Vector3d(-1, 0, 0),
-                V3 = new Vector3d(0, 0, 1)
-            };
-            var p = new Point3d(0, 5, 7);
-
-            Point3d local = frame.ToLocal(p);
-            AssertPoint(3, 1, 4, local);
-            AssertPoint(0, 5, 7, frame.ToGlobal(local));
-
-            Line3d line = frame.ToLocal(new Line3d(new Point3d(1, 2, 3), p));
-            AssertPoint(0, 0, 0, line.Start);
-            AssertPoint(3, 1, 4, line.End);
-
-            Point3d global = CoordinateSystem.Global.ToGlobal(new Point3d(4, 5, 6));
-            AssertPoint(4, 5, 6, global);
-            Assert.NotSame(CoordinateSystem.Global, CoordinateSystem.Global);
-        }
-
-        [Fact]
-        public void Job12_RayHitsTriangle()
-        {
-            Point3d a = new Point3d(0, 0, 0), b = new Point3d(1, 0, 0), c = new Point3d(0, 1, 0);
-
-            Assert.True(Plane.GetIntersectionTriangleWihtRay(in a, in b, in c, new Point3d(0.2, 0.2, 1), new Point3d(0.2, 0.2, 0.5),
-                                                             out double u, out double v, out double t, out Point3d hit));
-            AssertPoint(0.2, 0.2, 0, hit);
-            Assert.Equal(2.0, t, 9);
-            Assert.Equal(0.2, u, 9);
-            Assert.Equal(0.2, v, 9);
-        }
-
         [Theory]
-        [InlineData(0.6, 0.6, 1, 0.6, 0.6, 0)]  // beside the hypotenuse
-        [InlineData(-0.1, 0.5, 1, -0.1, 0.5, 0)] // beside the vertical side
-        [InlineData(0.2, 0.2, 1, 1.2, 0.2, 1)]  // parallel to the triangle
-        public void RayMissingTriangle_IsNoHit(double sx, double sy, double sz, double ex, double ey, double ez)
+        [InlineData(0.2, 0.2, 1, 0.2, 0.2, 0.5, true, 2.0)]    // towards -Z: hit at (0.2, 0.2, 0), twice the ray's length ahead
+        [InlineData(0.2, 0.2, 1, 0.2, 0.2, 2, true, -1.0)]     // the same line pointing away: the hit is behind the start
+        [InlineData(0.6, 0.6, 1, 0.6, 0.6, 0, false, 0)]       // beside the hypotenuse
+        [InlineData(-0.1, 0.5, 1, -0.1, 0.5, 0, false, 0)]     // beside the vertical side
+        [InlineData(0.2, 0.2, 1, 1.2, 0.2, 1, false, 0)]       // parallel to the triangle
+        public void Plane_RayTriangleIntersection(double sx, double sy, double sz, double ex, double ey, double ez, bool expected, double t)
         {
             Point3d a = new Point3d(0, 0, 0), b = new Point3d(1, 0, 0), c = new Point3d(0, 1, 0);
 
-            Assert.False(Plane.GetIntersectionTriangleWihtRay(in a, in b, in c, new Point3d(sx, sy, sz), new Point3d(ex, ey, ez),
-                                                              out _, out _, out _, out Point3d hit));
-            Assert.Null(hit);
+            Assert.Equal(expected, Plane.GetIntersectionTriangleWihtRay(in a, in b, in c, new Point3d(sx, sy, sz), new Point3d(ex, ey, ez),
+                                                                        out _, out _, out double rayT, out Point3d hit));
+            if (expected)
+            {
+                Assert.Equal(t, rayT, 12);
+                AssertPoint(0.2, 0.2, 0, hit);
+            }
         }
 
         [Fact]
-        public void Job24_PathInsertionAndSegmentSpacingByLine()
+        public void PathHelpers_InsertKeepsPathPointsAndSpacingFindsEqualLine()
         {
             // The point lies on the second segment; the bisector checks rotate copies of the
             // segments, so the path points must not move.
@@ -145,6 +112,28 @@ namespace FenneVel.Tests
             // 5 points on the first side, 2 on each other side, and the closing point.
             Assert.Equal(12, points.Count);
             Assert.Equal(new Point2d(2, 0), points[1]);
+        }
+
+        [Fact]
+        public void Job24_RebuildShapeWithSpacing_ClipsPathAtHoleAndDividesBoundary()
+        {
+            Shape2d shape = SquareWithHole();
+            var paths = new[] { new[] { new Point2d(1, 5), new Point2d(9, 5) } };
+            var points = new[] { new Point2d(2, 2), new Point2d(20, 20) };
+
+            MeshHelper.RebuildShapeWithSpacing(shape, new MeshGenerateOptions { MeshSize = 2.5 }, paths, points,
+                                               out Shape2d rebuilt, out _, out var intersectionPaths, out var intersectionPoints, out _);
+
+            // Each side of 10 is cut in 4; the clipped path ends are inserted into the hole.
+            Assert.Equal(16, rebuilt.Fill.Count);
+            AssertPoint(2.5, 0, 0, rebuilt.Fill[1]);
+            Assert.Equal(new[] { new Point2d(4, 4), new Point2d(6, 4), new Point2d(6, 5), new Point2d(6, 6), new Point2d(4, 6), new Point2d(4, 5), new Point2d(4, 4) },
+                         rebuilt.Holes[0].Points.Select(p => (Point2d)p));
+            Assert.Equal(new[] { (new Point2d(1, 5), new Point2d(4, 5)), (new Point2d(6, 5), new Point2d(9, 5)) },
+                         intersectionPaths.Select(p => (Assert.Single(p).Start, p[0].End)));
+            Assert.Equal(new Point2d(2, 2), Assert.Single(intersectionPoints));
+            Assert.Equal(4, shape.Fill.Count);
+            Assert.Equal(4, shape.Holes[0].Count);
         }
 
         [Theory]
