@@ -1,0 +1,338 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using FenneVel;
+using FenneVel.BVH;
+using FenneVel.Collections;
+using FenneVel.Meshes;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace FenneVel.Tests
+{
+    public class MeshTests
+    {
+        private static Point3d P(double x, double y, double z = 0) => new Point3d(x, y, z);
+
+        /// <summary>Unit square as two triangles (0,1,2) and (0,2,3) sharing the diagonal 0-2.</summary>
+        private static Mesh TwoTriangles(double side = 1)
+        {
+            var mesh = new Mesh();
+            mesh.AddFaceMesh(new[] { P(0, 0), P(side, 0), P(side, side) });
+            mesh.AddFaceMesh(new[] { P(0, 0), P(side, side), P(0, side) });
+            return mesh;
+        }
+
+        private static double TotalArea(Mesh mesh) => mesh.Faces.Sum(f => mesh.FaceArea(f));
+
+        [Fact]
+        public void Job07_TriangulateAndMassCenter()
+        {
+            var trapezoid = new List<Point3d> { P(0, 0), P(4, 0), P(3, 2), P(1, 2) };
+            Mesh mesh = new List<Point3d>(trapezoid).Triangulate();
+            Assert.Equal(2, mesh.FacesCount);
+            Assert.Equal(4, mesh.VerticesCount);
+            Assert.Equal(6, TotalArea(mesh), 9);
+
+            // Area-weighted, so not the mean (2, 1) of the corners.
+            Point3d c = trapezoid.MassCenter();
+            Assert.Equal(2, c.X, 9);
+            Assert.Equal(8.0 / 9.0, c.Y, 9);
+        }
+
+        [Fact]
+        public void Job08_MeshBaseCollection_IdsLookupAndValueMembership()
+        {
+            var faces = new MeshBaseCollection<MeshFace>();
+            Assert.Equal(5, faces.Add(new MeshFace(0, 1, 2), 5));
+            Assert.Equal(6, faces.Add(new MeshFace(1, 2, 3)));
+            Assert.Equal(2, faces.Add(new MeshFace(2, 3, 4) { Id = 2 }));
+            Assert.Equal(7, faces.Add(new MeshFace(3, 4, 5)));
+            Assert.Equal(7, faces.GetMaxId());
+
+            Assert.Equal(new MeshFace(1, 2, 3), faces.GetElementById(6));
+            Assert.Null(faces.GetElementById(99));
+            Assert.Equal(new MeshFace(3, 4, 5), faces[3]);
+
+            // Contains and Remove go by value; AddUnique finds the equal face.
+            Assert.True(faces.Contains(new MeshFace(2, 3, 4)));
+            Assert.Equal(2, faces.AddUnique(new MeshFace(2, 3, 4)));
+            Assert.True(faces.Remove(new MeshFace(2, 3, 4)));
+            Assert.False(faces.Contains(new MeshFace(2, 3, 4)));
+            Assert.Equal(3, faces.Count);
+
+            Assert.Equal(new List<int> { 1 }, faces.GetElementIdMap()[6]);
+            Assert.True(faces.RemoveById(7));
+            Assert.Equal(6, faces.GetMaxId());
+            Assert.Equal(new[] { 5, 6 }, faces.Select(f => f.Id));
+        }
+
+        [Fact]
+        public void Job09_BuildAndCopy()
+        {
+            Mesh mesh = TwoTriangles();
+            // A corner within tolerance of an existing vertex is merged into it.
+            mesh.AddFaceMesh(new[] { P(1, 0), P(2, 0), P(1.00001, 1) });
+            Assert.Equal(5, mesh.VerticesCount);
+            Assert.Equal(7, mesh.EdgesCount);
+            Assert.Equal(new[] { 1, 4, 2 }, mesh.Faces[2].GetNodes());
+
+            int volume = mesh.AddVolumeMesh(new[] { P(0, 0, 1), P(1, 0, 1), P(0, 1, 1), P(0, 0, 2), P(1, 0, 2), P(0, 1, 2) }
+                .Select(p => new MeshVertex(p)).ToArray());
+            Assert.Equal(11, mesh.VerticesCount);
+            Assert.Equal(16, mesh.EdgesCount);
+            Assert.True(mesh.VolumeExists(new[] { 5, 6, 7, 8, 9, 10 }));
+            Assert.False(mesh.GetVolume(volume).IsQuadrangularPrism);
+
+            Assert.Equal(11, mesh.AddVertex(new MeshVertex(P(5, 5))));
+
+            var copy = new Mesh(mesh);
+            Assert.True(copy == mesh);
+            Assert.Equal(mesh.GetHashCode(), copy.GetHashCode());
+            copy.Vertices[0].Point.X = 9;
+            Assert.Equal(0, mesh.Vertices[0].Point.X);
+
+            var renumbered = new Mesh(mesh, true);
+            Assert.Equal(12, renumbered.Vertices[0].Id);
+            Assert.Equal(new[] { 12, 13, 14 }, renumbered.Faces[0].GetNodes());
+            Assert.Equal(new[] { 17, 18, 19, 20, 21, 22 }, renumbered.Volumes[0].GetNodes());
+            Assert.False(renumbered == mesh);
+
+            // Equality and hash ignore the order of the elements.
+            var reordered = new Mesh();
+            foreach (var v in mesh.Vertices.Reverse()) reordered.Vertices.Add((MeshVertex)v.Clone());
+            foreach (var f in mesh.Faces.Reverse()) reordered.Faces.Add((MeshFace)f.Clone());
+            foreach (var e in mesh.Edges.Reverse()) reordered.Edges.Add((MeshEdge)e.Clone());
+            foreach (var vol in mesh.Volumes) reordered.Volumes.Add((MeshVolume)vol.Clone());
+            Assert.Equal(mesh, reordered);
+            Assert.Equal(mesh.GetHashCode(), reordered.GetHashCode());
+        }
+
+        [Theory]
+        [InlineData(0.00005, 4)]
+        [InlineData(0.001, 5)]
+        public void AddFaceMesh_MergesOnlyWithinTolerance(double offset, int vertices)
+        {
+            var mesh = new Mesh();
+            mesh.AddFaceMesh(new[] { P(0, 0), P(1, 0), P(1, 1) });
+            mesh.AddFaceMesh(new[] { P(offset, 0), P(1, 1), P(0, 1) });
+            Assert.Equal(vertices, mesh.VerticesCount);
+        }
+
+        [Fact]
+        public void AddFaceMesh_VerticesAlreadyInMeshAreUsedAsTheyAre()
+        {
+            // The graphic JSON reader adds the vertices first and then the faces from them.
+            var mesh = new Mesh();
+            var vs = new[] { P(0, 0), P(1, 0), P(1, 1), P(0, 1) }.Select(p => new MeshVertex(p)).ToArray();
+            foreach (var v in vs) mesh.Vertices.Add(v, 10 + mesh.VerticesCount);
+            Assert.Equal(4, mesh.AddFaceMesh(new[] { vs[0], vs[1], vs[2], vs[3] }, id: 4));
+            Assert.Equal(4, mesh.VerticesCount);
+            Assert.Equal(new[] { 10, 11, 12, 13 }, mesh.GetFace(4).GetNodes());
+            Assert.Equal(4, mesh.EdgesCount);
+        }
+
+        [Fact]
+        public void Job10_MeasuresAndQueries()
+        {
+            Mesh mesh = TwoTriangles();
+            Assert.Equal(4, mesh.VerticesCount);
+            Assert.Equal(5, mesh.EdgesCount);
+            Assert.Equal(4, mesh.GetNakedEdges().Length);
+
+            MeshEdge diagonal = mesh.Edges.Single(e => !mesh.GetNakedEdges().Contains(e));
+            Assert.Equal(Math.Sqrt(2), mesh.GetEdgeLength(diagonal), 12);
+            Assert.Equal(2, mesh.GetFaces(new[] { diagonal.Id })[diagonal.Id].Length);
+            Assert.Equal(new[] { P(1, 1), P(0, 0) }, mesh.GetEdgePoints(diagonal));
+            Assert.Equal(3, mesh.GetFaceEdges(mesh.Faces[0]).Length);
+            Assert.True(mesh.FaceExists(new[] { 0, 2, 3 }));
+            Assert.False(mesh.FaceExists(new[] { 0, 3, 2 }));
+            Assert.Equal(new[] { P(0, 0), P(1, 1), P(0, 1) }, mesh.GetFacePoints(mesh.Faces[1]));
+            Assert.Equal(1, mesh.GetVerticesNormal()[2].Z, 12);
+
+            var triangle = new Mesh();
+            triangle.AddFaceMesh(new[] { P(0, 0), P(3, 0), P(0, 4) });
+            MeshFace face = triangle.Faces[0];
+            Assert.Equal(6, triangle.FaceArea(face), 12);
+            Assert.Equal(6, triangle.GetFaceArea(face), 12);
+            Point3d centroid = triangle.GetFaceCentroid(face);
+            Assert.Equal(1, centroid.X, 12);
+            Assert.Equal(4.0 / 3.0, centroid.Y, 12);
+
+            triangle.GetQuality(out double min, out double mean);
+            Assert.Equal(2 * Math.Sqrt(3) * 12 / 50, min, 12);
+            Assert.Equal(min, mean, 12);
+        }
+
+        [Fact]
+        public void Job11_TransformAndCut()
+        {
+            Mesh mesh = TwoTriangles(2);
+            mesh.Move(new Vector3d(1, 0, 0));
+            Assert.Equal(P(3, 2), mesh.Vertices[2].Point);
+
+            // Each triangle is crossed by x = 2: a triangle and a quad each, the diagonal split once.
+            mesh.Cut(new Line2d(new Point2d(2, -1), new Point2d(2, 3)));
+            Assert.Equal(7, mesh.VerticesCount);
+            Assert.Equal(4, mesh.FacesCount);
+            Assert.Equal(2, mesh.Faces.Count(f => f.IsQuad));
+            Assert.Equal(10, mesh.EdgesCount);
+            Assert.Equal(4, TotalArea(mesh), 9);
+            Assert.Equal(2, mesh.Faces.Where(f => mesh.GetFacePoints(f).All(p => p.X <= 2 + 1e-9)).Sum(f => mesh.FaceArea(f)), 9);
+            Assert.Equal(3, mesh.Vertices.Count(v => Math.Abs(v.X - 2) < 1e-9));
+        }
+
+        [Fact]
+        public void Cut_KeepsMarksAndSplitsQuadsAndSegmentEnds()
+        {
+            var mesh = new Mesh();
+            mesh.AddFaceMesh(new[] { P(0, 0), P(2, 0, 2), P(2, 2, 2), P(0, 2) });
+            foreach (var e in mesh.Edges) e.MarkEdge = Mark.Boundary;
+            mesh.Cut(new Line2d(new Point2d(1, -1), new Point2d(1, 3)));
+            Assert.Equal(2, mesh.Faces.Count(f => f.IsQuad));
+            Assert.Equal(6, mesh.VerticesCount);
+            Assert.Equal(7, mesh.EdgesCount);
+            Assert.Equal(6, mesh.Edges.Count(e => e.IsBoundary));
+            // The new vertex lies on the sloping edge, half way up.
+            Assert.Contains(mesh.Vertices, v => v.Point.DistanceTo(P(1, 0, 1)) < 1e-9);
+
+            // A segment ending inside a face: the face is fanned from the new vertex, so no face
+            // keeps a hanging vertex.
+            Mesh tri = TwoTriangles(2);
+            tri.Cut(new Line2d(new Point2d(1.5, -1), new Point2d(1.5, 0.5)));
+            Assert.Equal(3, tri.FacesCount);
+            Assert.All(tri.Faces, f => Assert.True(f.IsTriangle));
+            Assert.Equal(5, tri.VerticesCount);
+            Assert.Equal(4, TotalArea(tri), 9);
+        }
+
+        [Fact]
+        public void Job12_RayQuery()
+        {
+            Mesh mesh = TwoTriangles(2);
+            var down = new Line3d(P(1.5, 0.5, 5), P(1.5, 0.5, 4));
+            var hit = mesh.GetIntersectionWihtSemiInfiniteRay(down);
+            Assert.True(hit.Keys.Single().DistanceTo(P(1.5, 0.5, 0)) < 1e-9);
+            Assert.IsType<MeshFace>(hit.Values.Single());
+
+            // Slanting onto the middle of the bottom edge: the edge is hit before the face.
+            var onEdge = mesh.GetIntersectionWihtSemiInfiniteRay(new Line3d(P(1, -1, 1), P(1, 0, 0)));
+            Assert.Same(mesh.Edges[0], onEdge.Values.Single());
+            Assert.True(onEdge.Keys.Single().DistanceTo(P(1, 0, 0)) < 1e-9);
+
+            // Pointing away: nothing ahead of the start.
+            Assert.Empty(mesh.GetIntersectionWihtSemiInfiniteRay(new Line3d(P(1, 0, 3), P(1, 0, 4))));
+
+            // All hits: a second layer above the first.
+            mesh.AddFaceMesh(new[] { P(0, 0, 1), P(2, 0, 1), P(2, 2, 1) });
+            var all = mesh.GetIntersectionWihtSemiInfiniteRay(down, false);
+            Assert.Equal(new[] { 0.0, 1.0 }, all.Keys.Select(p => Math.Round(p.Z, 9)).OrderBy(z => z));
+        }
+
+        [Fact]
+        public void Job13_Neighbours()
+        {
+            Mesh mesh = TwoTriangles();
+            Assert.Equal(new List<int> { 2 }, mesh.FindNeighbours(P(1.1, 1.1), 0.2));
+            Assert.Equal(new[] { 0, 1, 3 }, mesh.FindNeighbours(P(0.1, 0.1), 1).OrderBy(i => i));
+
+            // Move drops the hierarchy, so the next search sees the new positions.
+            mesh.Move(1, 1, 0);
+            Assert.Empty(mesh.FindNeighbours(P(0, 0), 0.2));
+            Assert.Equal(new List<int> { 2 }, mesh.FindNeighbours(P(2, 2), 0.2));
+
+            mesh.UpdateFaceBVH();
+            Assert.Equal(new[] { 0, 1 }, mesh.FaceBVH.GetIntersections(P(1.5, 1.5), 0.01).OrderBy(i => i));
+            Assert.Empty(mesh.FaceBVH.GetIntersections(P(4, 1.5), 0.2));
+        }
+
+        [Fact]
+        public void SphereBVH_FindsWhatABruteForceSearchFinds()
+        {
+            var random = new Random(7);
+            var points = Enumerable.Range(0, 300).Select(i => P(random.NextDouble() * 10, random.NextDouble() * 10, random.NextDouble())).ToList();
+            var ids = Enumerable.Range(0, 300).Select(i => 1000 + i).ToList();
+            var bvh = new SphereBVH(points, ids);
+            var byPosition = new SphereBVH(points);
+            for (int q = 0; q < 50; q++)
+            {
+                Point3d c = P(random.NextDouble() * 10, random.NextDouble() * 10);
+                double range = random.NextDouble() * 2;
+                var expected = Enumerable.Range(0, 300).Where(i => points[i].DistanceTo(c) <= range).ToList();
+                List<int> found = bvh.GetIntersections(c, range);
+                Assert.Equal(expected.Select(i => 1000 + i), found.OrderBy(i => i));
+                // Nearest first.
+                Assert.Equal(found.OrderBy(i => points[i - 1000].DistanceTo(c)), found);
+                Assert.Equal(expected, byPosition.GetIntersections(c, range).OrderBy(i => i));
+            }
+            Assert.Empty(new SphereBVH(new List<Point3d>()).GetIntersections(P(0, 0), 1));
+        }
+
+        [Fact]
+        public void Job14_JsonRoundTrips()
+        {
+            Mesh mesh = TwoTriangles(2);
+            mesh.AddFaceMesh(new[] { P(2, 0), P(3, 0), P(3, 2), P(2, 2) });
+            mesh.Edges[0].MarkEdge = Mark.Boundary;
+            mesh.AddVolumeMesh(new[] { P(0, 0, 1), P(1, 0, 1), P(0, 1, 1), P(0, 0, 2), P(1, 0, 2), P(0, 1, 2) }
+                .Select(p => new MeshVertex(p)).ToArray());
+
+            string json = JsonConvert.SerializeObject(mesh, new MeshJsonConverter());
+            var back = JsonConvert.DeserializeObject<Mesh>(json, new MeshJsonConverter());
+            Assert.Equal(mesh, back);
+            Assert.Equal(mesh.Faces.Select(f => f.Id), back.Faces.Select(f => f.Id));
+
+            // The graphic form holds vertices and faces only; edges are rebuilt from the faces.
+            Mesh plain = TwoTriangles(2);
+            plain.AddFaceMesh(new[] { P(2, 0), P(3, 0), P(3, 2), P(2, 2) });
+            string graphic = JsonConvert.SerializeObject(plain, new GraphicMeshJsonConverter());
+            var graphicBack = JsonConvert.DeserializeObject<Mesh>(graphic, new GraphicMeshJsonConverter());
+            Assert.Equal(plain, graphicBack);
+        }
+
+        [Fact]
+        public void Job15_CadScripts()
+        {
+            Mesh mesh = TwoTriangles();
+            mesh.AddFaceMesh(new[] { P(1, 0), P(2, 0), P(2, 1), P(1, 1) });
+
+            string all = MeshHelper.MakeAcadScript(mesh);
+            Assert.Equal(3, Regex.Matches(all, "_3DFACE").Count);
+            Assert.Equal(6, Regex.Matches(all, "-TESTO").Count);
+
+            string quad = MeshHelper.MakeAcadScript(mesh, new[] { mesh.Faces[2] });
+            Assert.Single(Regex.Matches(quad, "_3DFACE"));
+            Assert.Equal(4, Regex.Matches(quad, "P_").Count);
+            Assert.Contains("_3DFACE" + Environment.NewLine + "1,0,0" + Environment.NewLine + "2,0,0" + Environment.NewLine
+                + "2,1,0" + Environment.NewLine + "1,1,0" + Environment.NewLine, quad);
+
+            string lines = MeshHelper.MakeAcadScriptEdges(mesh, mesh.GetNakedEdges());
+            Assert.Equal(6, Regex.Matches(lines, "_LINE").Count);
+        }
+
+        [Fact]
+        public void Job16_Checks()
+        {
+            // A(0,0) B(4,0) C(0,3) D(4,3.5): the diagonal BC is Delaunay, AD is not.
+            var good = new Mesh();
+            good.AddFaceMesh(new[] { P(0, 0), P(4, 0), P(0, 3) });
+            good.AddFaceMesh(new[] { P(4, 0), P(4, 3.5), P(0, 3) });
+            Assert.True(MeshHelper.CheckAllDelaunay(good, out var none));
+            Assert.Empty(none);
+
+            var bad = new Mesh();
+            bad.AddFaceMesh(new[] { P(0, 0), P(4, 0), P(4, 3.5) });
+            bad.AddFaceMesh(new[] { P(0, 0), P(4, 3.5), P(0, 3) });
+            Assert.False(MeshHelper.CheckAllDelaunay(bad, out var notDelaunay));
+            Assert.Equal(2, notDelaunay.Count);
+
+            // The 3-4-5 corner has angles of about 0.64, 0.93 and 1.57 rad.
+            Assert.True(MeshHelper.CheckAllInternalAngles(good, 0.5, out var sharp));
+            Assert.False(MeshHelper.CheckAllInternalAngles(good, 0.7, out sharp));
+            Assert.Equal(new[] { good.Faces[0] }, sharp);
+
+            Assert.Equal(2, MeshHelper.CountVerticesInsideCircle(good, new Circle2d(new Point2d(0, 0), 3)));
+        }
+    }
+}
