@@ -56,10 +56,10 @@ namespace FenneVel.Tests
             Assert.Equal(new MeshFace(3, 4, 5), faces[3]);
 
             // Contains and Remove go by value; AddUnique finds the equal face.
-            Assert.True(faces.Contains(new MeshFace(2, 3, 4)));
+            bool contained = faces.Contains(new MeshFace(2, 3, 4));
             Assert.Equal(2, faces.AddUnique(new MeshFace(2, 3, 4)));
             Assert.True(faces.Remove(new MeshFace(2, 3, 4)));
-            Assert.False(faces.Contains(new MeshFace(2, 3, 4)));
+            Assert.True(contained && !faces.Contains(new MeshFace(2, 3, 4)));
             Assert.Equal(3, faces.Count);
 
             Assert.Equal(new List<int> { 1 }, faces.GetElementIdMap()[6]);
@@ -205,6 +205,20 @@ namespace FenneVel.Tests
             Assert.All(tri.Faces, f => Assert.True(f.IsTriangle));
             Assert.Equal(5, tri.VerticesCount);
             Assert.Equal(4, TotalArea(tri), 9);
+        }
+
+        [Fact]
+        public void RefineToAllQuadrangles_SplitsEveryFaceIntoQuads()
+        {
+            Mesh mesh = TwoTriangles(2);
+            mesh.AddFaceMesh(new[] { P(2, 0), P(4, 0), P(4, 2), P(2, 2) });
+            mesh.RefineToAllQuadrangles();
+            Assert.Equal(3 + 3 + 4, mesh.FacesCount);
+            Assert.All(mesh.Faces, f => Assert.True(f.IsQuad));
+            // 6 corners, 8 edge midpoints, 3 centres.
+            Assert.Equal(17, mesh.VerticesCount);
+            Assert.Equal(8, TotalArea(mesh), 9);
+            Assert.Equal(12, mesh.GetNakedEdges().Length);
         }
 
         [Fact]
