@@ -122,11 +122,39 @@ namespace FenneVel.BVH
 
             // Split at the median of the element centres along the longest side of the box.
             double[] axis = (x1 - x0 >= y1 - y0 && x1 - x0 >= z1 - z0) ? _x : (y1 - y0 >= z1 - z0 ? _y : _z);
-            Array.Sort(_order, start, count, Comparer<int>.Create((a, b) => axis[a].CompareTo(axis[b])));
             int half = count / 2;
+            SelectMedian(axis, start, start + count, start + half);
             node.Left = Build(start, half);
             node.Right = Build(start + half, count - half);
             return node;
+        }
+
+        /// <summary>
+        /// Reorders _order[lo..hi) so that the element at k has the k-th smallest axis value, none
+        /// before it larger and none after it smaller (quickselect).
+        /// </summary>
+        private void SelectMedian(double[] axis, int lo, int hi, int k)
+        {
+            hi--;
+            while (lo < hi)
+            {
+                double pivot = axis[_order[(lo + hi) / 2]];
+                int i = lo, j = hi;
+                while (i <= j)
+                {
+                    while (axis[_order[i]] < pivot) i++;
+                    while (axis[_order[j]] > pivot) j--;
+                    if (i <= j)
+                    {
+                        (_order[i], _order[j]) = (_order[j], _order[i]);
+                        i++;
+                        j--;
+                    }
+                }
+                if (k <= j) hi = j;
+                else if (k >= i) lo = i;
+                else return;
+            }
         }
 
         private static double Distance(double ax, double ay, double az, double bx, double by, double bz)

@@ -371,6 +371,7 @@ namespace FenneVel.Meshes
             if (intersections.Count > 0) return intersections[0];
 
             _vertices.Add(vertex);
+            VertexBVH = null;//the hierarchy lacks the new vertex
 
             return vertex.Id;
         }

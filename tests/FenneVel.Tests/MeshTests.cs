@@ -86,6 +86,8 @@ namespace FenneVel.Tests
             Assert.False(mesh.GetVolume(volume).IsQuadrangularPrism);
 
             Assert.Equal(11, mesh.AddVertex(new MeshVertex(P(5, 5))));
+            Assert.Equal(11, mesh.AddVertex(new MeshVertex(P(5, 5.00001))));
+            Assert.Equal(12, mesh.VerticesCount);
 
             var copy = new Mesh(mesh);
             Assert.True(copy == mesh);
