@@ -27,7 +27,7 @@ namespace FenneVel.Tests
         private static double TotalArea(Mesh mesh) => mesh.Faces.Sum(f => mesh.FaceArea(f));
 
         [Fact]
-        public void Job07_TriangulateAndMassCenter()
+        public void Job7_TriangulateAndMassCenter()
         {
             var trapezoid = new List<Point3d> { P(0, 0), P(4, 0), P(3, 2), P(1, 2) };
             Mesh mesh = new List<Point3d>(trapezoid).Triangulate();
@@ -42,7 +42,7 @@ namespace FenneVel.Tests
         }
 
         [Fact]
-        public void Job08_MeshBaseCollection_IdsLookupAndValueMembership()
+        public void Job8_MeshBaseCollection_IdsLookupAndValueMembership()
         {
             var faces = new MeshBaseCollection<MeshFace>();
             Assert.Equal(5, faces.Add(new MeshFace(0, 1, 2), 5));
@@ -66,10 +66,18 @@ namespace FenneVel.Tests
             Assert.True(faces.RemoveById(7));
             Assert.Equal(6, faces.GetMaxId());
             Assert.Equal(new[] { 5, 6 }, faces.Select(f => f.Id));
+
+            // The linked list finds only the same instance.
+            var list = new MeshBaseLinkedList<MeshFace>();
+            var face = new MeshFace(0, 1, 2);
+            Assert.Equal(new[] { 4, 5 }, list.AddRange(new[] { new MeshFace(1, 2, 3) { Id = 4 }, face }));
+            bool byReference = list.Contains(face) && !list.Contains(new MeshFace(0, 1, 2));
+            Assert.True(byReference && list.Remove(face) && list.Count == 1);
+            Assert.Throws<KeyNotFoundException>(() => list.GetElementById(5));
         }
 
         [Fact]
-        public void Job09_BuildAndCopy()
+        public void Job9_BuildAndCopy()
         {
             Mesh mesh = TwoTriangles();
             // A corner within tolerance of an existing vertex is merged into it.
@@ -173,6 +181,18 @@ namespace FenneVel.Tests
             Mesh mesh = TwoTriangles(2);
             mesh.Move(new Vector3d(1, 0, 0));
             Assert.Equal(P(3, 2), mesh.Vertices[2].Point);
+
+            var frame = new CoordinateSystem { Origin = P(1, 2, 3), V1 = Vector3d.YAxis, V2 = -Vector3d.XAxis, V3 = Vector3d.ZAxis };
+            mesh.CoordinateToLocal(frame);
+            Assert.True(mesh.Vertices[2].Point.DistanceTo(P(0, -2, -3)) < 1e-12);
+            mesh.CoordinateToGlobal(frame);
+            Assert.True(mesh.Vertices[2].Point.DistanceTo(P(3, 2)) < 1e-12);
+
+            // Wrapped round a cylinder of radius 2 whose axis runs along X at height 2.
+            Mesh wrapped = TwoTriangles(2);
+            MeshHelper.WrapMeshToCylinder(wrapped, new Point2d(0, 0), new Vector2d(1, 0), 2);
+            Assert.All(wrapped.Vertices, v => Assert.Equal(2, Math.Sqrt(v.Y * v.Y + (v.Z - 2) * (v.Z - 2)), 9));
+            Assert.Equal(P(2, 0), wrapped.Vertices[1].Point);
 
             // Each triangle is crossed by x = 2: a triangle and a quad each, the diagonal split once.
             mesh.Cut(new Line2d(new Point2d(2, -1), new Point2d(2, 3)));
