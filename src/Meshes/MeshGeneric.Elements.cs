@@ -36,63 +36,80 @@ namespace FenneVel.Meshes
         /// <returns>Id della faccia</returns>
         public virtual int AddFaceMesh(MeshVertex[] vertices, double tolerance = 0.0001, int id = -1)
         {
-            int[] ids = new int[vertices.Length];
-            bool verticesAdded = false;
-            for (int i = 0; i < vertices.Length; i++)
+            int n = vertices.Length;
+            TVertex[] existing = FindNearestVertices(vertices, tolerance);
+            int[] ids = new int[n];
+            bool[] added = new bool[n];
+            for (int i = 0; i < n; i++)
             {
-                // The search is a linear scan: the vertex BVH is not kept up to date while faces
-                // are added, so it could miss the vertices added since it was built.
-                MeshVertex v = vertices[i];
-                TVertex existing = FindNearestVertex(v, tolerance);
-                if (existing != null)
+                if (existing[i] != null)
                 {
-                    ids[i] = existing.Id;
+                    ids[i] = existing[i].Id;
                     continue;
                 }
 
-                TVertex vertex = v as TVertex;
+                TVertex vertex = vertices[i] as TVertex;
                 if (vertex == null)
                 {
-                    vertex = (TVertex)_builderVertex.BuildMeshVertex(v.Point, v.MarkVertex);
-                    vertex.Id = v.Id;
+                    vertex = (TVertex)_builderVertex.BuildMeshVertex(vertices[i].Point, vertices[i].MarkVertex);
+                    vertex.Id = vertices[i].Id;
                 }
                 ids[i] = _vertices.Add(vertex);
-                verticesAdded = true;
+                added[i] = true;
             }
 
-            for (int i = 0; i < ids.Length; i++)
+            // Only a side between two vertices already in the mesh can have its edge already.
+            var oldSides = new HashSet<(int, int)>();
+            for (int i = 0; i < n; i++)
+                if (!added[i] && !added[(i + 1) % n]) oldSides.Add(EdgeKey(ids[i], ids[(i + 1) % n]));
+            var present = new HashSet<(int, int)>();
+            if (oldSides.Count > 0)
+            {
+                foreach (TEdge e in _edges)
+                    if (oldSides.Contains(EdgeKey(e.A, e.B))) present.Add(EdgeKey(e.A, e.B));
+            }
+            for (int i = 0; i < n; i++)
             {
                 int a = ids[i];
-                int b = ids[(i + 1) % ids.Length];
-                if (!_edges.Any(e => (e.A == a && e.B == b) || (e.A == b && e.B == a)))
+                int b = ids[(i + 1) % n];
+                if (present.Add(EdgeKey(a, b)))
                     _edges.Add((TEdge)_builderEdge.BuildMeshEdge(a, b, Mark.Free));
             }
 
             TFace face = (TFace)_builderFace.BuildMeshFace(ids);
             _faces.Add(face, id);
 
-            if (verticesAdded) VertexBVH = null;
+            if (added.Contains(true)) VertexBVH = null;
             FaceBVH = null;
 
             return face.Id;
         }
 
         /// <summary>
-        /// The mesh vertex nearest to vertex within tolerance, vertex itself if it is already in
-        /// the mesh, or null.
+        /// For each of vertices, the mesh vertex nearest to it within tolerance (the vertex itself if
+        /// it is already in the mesh), or null. The search is one linear scan: the vertex BVH is not
+        /// kept up to date while elements are added, so it could miss vertices added since it was built.
         /// </summary>
-        private TVertex FindNearestVertex(MeshVertex vertex, double tolerance)
+        private TVertex[] FindNearestVertices(MeshVertex[] vertices, double tolerance)
         {
-            TVertex nearest = null;
-            double nearestDistance = double.MaxValue;
+            var nearest = new TVertex[vertices.Length];
+            double[] nearestDistance = vertices.Select(v => tolerance * tolerance).ToArray();
             foreach (TVertex v in _vertices)
             {
-                if (ReferenceEquals(v, vertex)) return v;
-                double d = v.Point.DistanceTo(vertex.Point);
-                if (d <= tolerance && d < nearestDistance)
+                for (int i = 0; i < vertices.Length; i++)
                 {
-                    nearest = v;
-                    nearestDistance = d;
+                    if (ReferenceEquals(v, vertices[i]))
+                    {
+                        nearest[i] = v;
+                        nearestDistance[i] = -1;
+                        continue;
+                    }
+                    double d = v.Point.SquareDistanceTo(vertices[i].Point);
+                    if (d <= nearestDistance[i] && (nearest[i] == null || d < nearestDistance[i]))
+                    {
+                        nearest[i] = v;
+                        nearestDistance[i] = d;
+                    }
                 }
             }
             return nearest;
