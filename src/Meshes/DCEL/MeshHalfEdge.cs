@@ -56,7 +56,7 @@ namespace FenneVel.Meshes.DCEL
         /// <summary>Determines whether this instance is left.</summary>.
         /// <returns>True if left.</returns>.
         [JsonIgnore] [Json.JsonIgnore]
-        public bool IsLeft => Edge.LeftHe == this;
+        public bool IsLeft => ReferenceEquals(Edge.LeftHe, this);
 
         /// <summary>Determines whether this instance is right.</summary>.
         /// <returns>True if right.</returns>.
@@ -192,10 +192,43 @@ namespace FenneVel.Meshes.DCEL
             Twin = twin;
         }
 
+        /// <summary>Sets the origin and links this half edge into the origin's fan of outgoing half edges,
+        /// which Prev.Twin turns through counterclockwise around orthogonalDirection.</summary>.
+        /// <param name="origin">The origin vertex.</param>.
+        /// <param name="destinationPoint">The point this half edge runs to, if null its current destination.</param>.
+        /// <param name="orthogonalDirection">The normal of the plane where the angles are measured, if null the global z axis.</param>.
+        internal void SetOrigin(in MeshVertexHe origin, Point3d destinationPoint, Vector3d orthogonalDirection)
+        {
+            Origin = origin;
+            if (origin.He == null)
+            {
+                origin.He = this;
+                return;
+            }
+            // The half edge goes right after its clockwise neighbour, the one reached by the
+            // largest counterclockwise turn from this direction.
+            double angle = CalculateDirectionAngle(destinationPoint, orthogonalDirection);
+            MeshHalfEdge clockwise = null;
+            double maxTurn = double.MinValue;
+            foreach (var he in origin.GetAllAroundHalfEdgeEnumerator())
+            {
+                double turn = he.CalculateDirectionAngle(null, orthogonalDirection) - angle;
+                if (turn < 0)
+                    turn += 2 * Math.PI;
+                if (turn > maxTurn)
+                {
+                    maxTurn = turn;
+                    clockwise = he;
+                }
+            }
+            // The loop that came into the neighbour now turns into this half edge, and the twin
+            // hands on to the neighbour.
+            clockwise.Prev.SetNext(this);
+            Twin.SetNext(clockwise);
+        }
+
         /// <summary>Sets the incidental face.</summary>.
         /// <param name="incidentFace">The incidental face.</param>.
-        internal void SetOrigin(in MeshVertexHe origin, Point3d destinationPoint, Vector3d orthogonalDirection) => throw new NotImplementedException();
-
         public void SetIncidentFace(in MeshFaceHe incidentFace)
         {
             // The face is pointed at this half edge first so that later walks from the face start
