@@ -796,9 +796,11 @@ namespace FenneVel.Meshes.DCEL
 
             var ca = edge.LeftHe;
             var ab = ca.Next;
-            var bc = ab.Next;
+            // bc and de run into the split edge: the third side of a triangle, or the border
+            // half edge before it on a naked side.
+            var bc = ca.Prev;
             var bd = edge.RightHe.Next;
-            var de = bd.Next;
+            var de = edge.RightHe.Prev;
             var C = ca.Origin;
             var A = ab.Origin;
             var B = bc.Origin;
@@ -822,8 +824,8 @@ namespace FenneVel.Meshes.DCEL
             var da = new MeshEdgeHe();
             var dc = new MeshEdgeHe();
             Edges.Add(ad);
-            Edges.Add(da);
-            Edges.Add(dc);
+            if (faceA != null) Edges.Add(da);
+            if (faceB != null) Edges.Add(dc);
             // definizione incidenze hes nuovi
             if (faceA == null)
             {
@@ -953,7 +955,7 @@ namespace FenneVel.Meshes.DCEL
                 MeshVertexHe vO = _vertices.GetElementById(outInt);
                 dicVertex[vertexToCopy] = vO;
                 vertexIdMap[vertexToCopy.Id] = outInt;
-                if (v != vO) alreadyPresentVertices.Add(vertexToCopy);
+                if (!ReferenceEquals(v, vO)) alreadyPresentVertices.Add(vertexToCopy);
             };
 
             var dicHalfEdge = new Dictionary<MeshHalfEdge, MeshHalfEdge>();
