@@ -12,7 +12,7 @@ namespace FenneVel.Meshes.DCEL
         /// </summary>
         public static bool EdgesSwapping(MeshHe mesh)
         {
-            var freeEdges = mesh.Edges.Where(e => e.IsFree).ToArray();
+            var freeEdges = mesh.Edges.Where(e => e.IsFree && e.LeftFace != null && e.RightFace != null).ToArray();
             var allFreeFaces = new System.Collections.Generic.List<MeshFaceHe>();
             allFreeFaces.AddRange(freeEdges.Select(e => e.LeftFace));
             allFreeFaces.AddRange(freeEdges.Select(e => e.RightFace));
