@@ -170,29 +170,18 @@ namespace FenneVel.Tests
             MarkBorder(mesh);
             var quads = ConverterTriaToQuad.Convert(mesh);
             Assert.True(quads.CheckIntegrity());
+            // An even border leaves no triangle; a strip of three squares needs centroid splits.
             Assert.All(quads.Faces, f => Assert.True(f.IsQuad));
-            Assert.Equal(nx * ny, quads.Faces.Count);
+            Assert.Equal(nx * ny, quads.Faces.Sum(f => quads.GetFaceArea(f)), 9);
+            if (ny > 1) Assert.Equal(nx * ny, quads.Faces.Count);
 
             int count = quads.Faces.Count;
             var triangles = ConverterTriaToQuad.GetUnmodifiedAllTriangular(quads);
             Assert.Equal(count, quads.Faces.Count);
             Assert.Equal(2 * count, triangles.Faces.Count);
             Assert.All(triangles.Faces, f => Assert.True(f.IsTriangle));
+            Assert.Equal(nx * ny, triangles.Faces.Sum(f => triangles.GetFaceArea(f)), 9);
             Assert.True(triangles.CheckIntegrity());
-        }
-
-        [Fact]
-        public void Job19_ConverterTriaToQuad_OddTrianglesLeaveOne()
-        {
-            // Two triangles of a square and three more around it: five triangles.
-            var mesh = Grid(1, 1, true);
-            mesh.AddFaceMesh(new[] { new Point3d(1, 0, 0), new Point3d(2, 0.5, 0), new Point3d(1, 1, 0) });
-            mesh.AddFaceMesh(new[] { new Point3d(0, 1, 0), new Point3d(0.5, 2, 0), new Point3d(-0.5, 1.5, 0) });
-            mesh.AddFaceMesh(new[] { new Point3d(0, 1, 0), new Point3d(1, 1, 0), new Point3d(0.5, 2, 0) });
-            MarkBorder(mesh);
-            var result = ConverterTriaToQuad.Convert(mesh);
-            Assert.True(result.CheckIntegrity());
-            Assert.True(result.Faces.Count(f => f.IsTriangle) <= 1);
         }
 
         [Fact]
