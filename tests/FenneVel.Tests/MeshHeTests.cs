@@ -197,6 +197,15 @@ namespace FenneVel.Tests
             Assert.Equal((4, 4, 1), (mesh.Vertices.Count, mesh.Edges.Count, mesh.Faces.Count));
             Assert.True(mesh.CheckIntegrity());
 
+            // A dart (concave quad) is split into five quads around an inner one.
+            var dart = new MeshHe();
+            dart.AddFaceMesh(new[] { new Point3d(0, 0, 0), new Point3d(2, 1, 0), new Point3d(4, 0, 0), new Point3d(2, 4, 0) });
+            MarkBorder(dart);
+            QuadMeshQualityEnhancement.Clean(dart);
+            Assert.Equal((8, 12, 5), (dart.Vertices.Count, dart.Edges.Count, dart.Faces.Count));
+            Assert.Equal(6, dart.Faces.Sum(f => dart.GetFaceArea(f)), 9);
+            Assert.True(dart.CheckIntegrity());
+
             // Smoothing moves a free vertex to the mean of its neighbours.
             var grid = Grid(2, 2);
             MarkBorder(grid);
