@@ -51,10 +51,7 @@ namespace FenneVel.Meshes.DCEL
                     // A copy is added, so no vertex is shared with another mesh.
                     vertex = new MeshVertexHe(vertices[i]);
                     int vertexId = AddVertex(vertex, tolerance);
-                    if (Vertices.Contains(vertex))
-                        // The hierarchy misses the new vertex: the next search builds it again.
-                        VertexBVH = null;
-                    else
+                    if (!Vertices.Contains(vertex))
                         vertex = Vertices.GetElementById(vertexId);
                 }
                 faceVertices[i] = vertex;
