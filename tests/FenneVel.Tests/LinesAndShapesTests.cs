@@ -115,7 +115,7 @@ namespace FenneVel.Tests
         }
 
         [Fact]
-        public void Job24_RebuildShapeWithSpacing_ClipsPathAtHoleAndDividesBoundary()
+        public void RebuildShapeWithSpacing_PathAcrossHoleSplitsInTwoAndItsEndsJoinTheHole()
         {
             Shape2d shape = SquareWithHole();
             var paths = new[] { new[] { new Point2d(1, 5), new Point2d(9, 5) } };
