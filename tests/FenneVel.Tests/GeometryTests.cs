@@ -65,6 +65,23 @@ namespace FenneVel.Tests
         }
 
         [Fact]
+        public void Job4_CylindricalPoint_CartesianRoundTripAndMove()
+        {
+            var p = new CylindricalPoint3D(new Point3d(0, -2, 1));
+            Assert.Equal(2.0, p.Rho, 12);
+            Assert.Equal(1.5 * Math.PI, p.Phi, 12);
+            var back = p.ToCartesian();
+            Assert.Equal(0.0, back.X, 12);
+            Assert.Equal(-2.0, back.Y, 12);
+
+            var q = new CylindricalPoint3D(1, 0, 0);
+            q.Move(new Vector3d(0, 1, 2));
+            Assert.Equal(Math.Sqrt(2), q.Rho, 12);
+            Assert.Equal(Math.PI / 4, q.Phi, 12);
+            Assert.Equal(2.0, q.Z);
+        }
+
+        [Fact]
         public void Job5_Vectors_ProductsAnglesAndEquality()
         {
             var x = Vector3d.XAxis;
@@ -83,6 +100,10 @@ namespace FenneVel.Tests
             var f = new Vector3dF(1, 2, 3);
             Assert.Equal(new Vector3dF(-1, 2, -1), f ^ new Vector3dF(1, 1, 1));
             Assert.Equal(6f, f * new Vector3dF(1, 1, 1));
+
+            var matrix = FenneVel.Generic.FloatType.ConvertMatrixToFloat(MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.DenseOfArray(new double[,] { { 1.5, 2 }, { 3, 4 } }));
+            Assert.Equal(1.5f, matrix[0, 0]);
+            Assert.Equal(3f, matrix[1, 0]);
         }
 
         [Fact]
