@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using FenneVel.Collections;
 
 namespace FenneVel
 {
@@ -48,19 +49,9 @@ namespace FenneVel
         /// </summary>
         public double GetSignedArea()
         {
-            double area = 0.0;
-            for (int i = 0; i < Points.Length; i++)
-            {
-                Point2d p = Points[i];
-                Point2d q = Points[(i + 1) % Points.Length];
-                area += p.X * q.Y - q.X * p.Y;
-            }
-            return 0.5 * area;
+            return Points.Area();
         }
 
-        /// <summary>
-        /// True if point is inside the loop (even-odd rule) or within tolerance of its boundary.
-        /// </summary>
         public bool IsPointInside(Point2d point, double tolerance)
         {
             bool inside = false;
