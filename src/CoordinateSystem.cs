@@ -9,8 +9,6 @@ namespace FenneVel
     /// </summary>
     public class CoordinateSystem
     {
-        public CoordinateSystem() { }
-
         /// <summary>
         /// The global frame (origin 0, axes X, Y, Z), a new instance on every read.
         /// </summary>

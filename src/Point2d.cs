@@ -60,8 +60,12 @@ namespace FenneVel
 
         public bool Equals(Point2d other) => !(other is null) && X == other.X && Y == other.Y;
         public override bool Equals(object obj) => Equals(obj as Point2d);
-        public override int GetHashCode() => HashCode.Combine(X, Y);
-
-        public override string ToString() => $"Point2d: {X:G5}, {Y:G5}";
+        public override int GetHashCode()
+        {
+            int hashCode = 1861411795;
+            hashCode = hashCode * -1521134295 + X.GetHashCode();
+            hashCode = hashCode * -1521134295 + Y.GetHashCode();
+            return hashCode;
+        }
     }
 }

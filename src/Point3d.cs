@@ -6,7 +6,7 @@ namespace FenneVel
     /// Mutable 3D point. Equality is by exact coordinates, so points can key dictionaries.
     /// </summary>
     [Serializable]
-    public class Point3d : IPoint3d, IGeometryBase, IEquatable<Point3d>, ICloneable
+    public class Point3d : IPoint3d, IEquatable<Point3d>, ICloneable
     {
         public double X { get; set; }
         public double Y { get; set; }
@@ -59,7 +59,6 @@ namespace FenneVel
             Y += v2;
             Z += v3;
         }
-        public void Move(Vector3d vector) => Move(vector.X, vector.Y, vector.Z);
 
         public object Clone() => new Point3d(this);
 
@@ -74,7 +73,14 @@ namespace FenneVel
 
         public bool Equals(Point3d other) => !(other is null) && X == other.X && Y == other.Y && Z == other.Z;
         public override bool Equals(object obj) => Equals(obj as Point3d);
-        public override int GetHashCode() => HashCode.Combine(X, Y, Z);
+        public override int GetHashCode()
+        {
+            int hashCode = -307843816;
+            hashCode = hashCode * -1521134295 + X.GetHashCode();
+            hashCode = hashCode * -1521134295 + Y.GetHashCode();
+            hashCode = hashCode * -1521134295 + Z.GetHashCode();
+            return hashCode;
+        }
 
         public override string ToString() => $"Point3d: {X:G5}, {Y:G5}, {Z:G5}";
     }

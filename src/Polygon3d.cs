@@ -12,8 +12,6 @@ namespace FenneVel
     {
         private List<Point3d> _points = new List<Point3d>();
 
-        public Polygon3d() { }
-
         /// <summary>
         /// The vertices; the getter returns a new array of the stored points.
         /// </summary>
