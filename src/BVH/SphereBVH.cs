@@ -36,7 +36,7 @@ namespace FenneVel.BVH
 
         /// <summary>
         /// Hierarchy over polygons, each bounded by the sphere centred on its box that holds all its points.
-        /// Without ids the id of each polygon is its position in polygons.
+        /// When ids is null, the id of each polygon is its position in polygons.
         /// </summary>
         public SphereBVH(IEnumerable<Point3d[]> polygons, IEnumerable<int> ids)
         {

@@ -87,8 +87,8 @@ namespace FenneVel.Meshes
 
         /// <summary>
         /// For each of vertices, the mesh vertex nearest to it within tolerance (the vertex itself if
-        /// it is already in the mesh), or null. The search is one linear scan: the vertex BVH is not
-        /// kept up to date while elements are added, so it could miss vertices added since it was built.
+        /// it is already in the mesh), or null. The search is one linear scan: adding a vertex drops the
+        /// vertex BVH, so using it would mean building it again for every face.
         /// </summary>
         private TVertex[] FindNearestVertices(MeshVertex[] vertices, double tolerance)
         {

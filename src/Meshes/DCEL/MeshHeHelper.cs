@@ -391,8 +391,8 @@ namespace FenneVel.Meshes.DCEL
             }
 
             // Reverse() works on a buffered copy, so edges can be removed from mainMesh.Edges
-            // inside the loop. Only unmarked edges are tested, by their midpoint, which keeps
-            // triangles inside holes and outside the outline from remaining.
+            // inside the loop. Only unmarked edges are tested, by their midpoint, which removes
+            // the triangles inside holes and outside the outline that have an unmarked edge.
             foreach (MeshEdgeHe edge in mainMesh.Edges.AsEnumerable().Reverse())
             {
                 if (edge.MarkEdge == Mark.Free)
