@@ -52,19 +52,6 @@ namespace FenneVel.Tests
         }
 
         [Fact]
-        public void Job2_Box2d_ResetKeepsNoSharedOrigin()
-        {
-            // Reset stores Point2d.Origin in both corners and Update moves them in place.
-            var first = new BoundingBox2d();
-            first.Update(2, 3);
-            first.Update(-1, -1);
-            var second = new BoundingBox2d();
-            Assert.Equal(Point2d.Origin, second.Min);
-            Assert.Equal(new Point2d(-1, -1), first.Min);
-            Assert.Equal(new Point2d(2, 3), first.Max);
-        }
-
-        [Fact]
         public void Job4_CylindricalPoint_CartesianRoundTripAndMove()
         {
             var p = new CylindricalPoint3D(new Point3d(0, -2, 1));

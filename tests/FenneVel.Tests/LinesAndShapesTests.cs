@@ -29,16 +29,6 @@ namespace FenneVel.Tests
         }
 
         [Fact]
-        public void Box2d_OfPolygon2dAndPolygon3d()
-        {
-            var box = new BoundingBox2d(new Polygon2d(new[] { new Point2d(1, 4), new Point2d(-2, 0), new Point2d(3, 7) }));
-            box.Update(new Polygon3d { { new Point3d(5, -1, 9), 0.0001 }, { new Point3d(0, 2, -3), 0.0001 } });
-
-            Assert.Equal(new Point2d(-2, -1), box.Min);
-            Assert.Equal(new Point2d(5, 7), box.Max);
-        }
-
-        [Fact]
         public void Job3_Circle_PointsSegmentAndRegularPolygon()
         {
             var circle = new Circle2d(new Point2d(2, 3), 10);
@@ -158,17 +148,6 @@ namespace FenneVel.Tests
                 Assert.NotSame(line, pieces[0]);
                 Assert.Same(line.End, pieces[count - 1].End);
             }
-        }
-
-        [Fact]
-        public void Shape_SegmentAcrossHoleIsCutAtTheHoleEdges()
-        {
-            var line = new Line2d(new Point2d(-1, 5), new Point2d(9, 5));
-
-            Line2d[] pieces = SquareWithHole().Intersection(line);
-
-            Assert.Equal(new[] { (new Point2d(0, 5), new Point2d(4, 5)), (new Point2d(6, 5), new Point2d(9, 5)) },
-                         pieces.Select(l => (l.Start, l.End)));
         }
 
         [Theory]

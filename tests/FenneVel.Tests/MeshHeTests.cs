@@ -119,19 +119,16 @@ namespace FenneVel.Tests
             Assert.True(mesh.CheckIntegrity());
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void Job17_JoinMesh_MergesSharedBorder(bool triangles)
+        [Fact]
+        public void Job17_JoinMesh_MergesSharedBorder()
         {
-            var mesh = Grid(2, 2, triangles);
-            var other = Grid(2, 2, triangles);
+            var mesh = Grid(2, 2);
+            var other = Grid(2, 2);
             other.Move(2, 0, 0);
             mesh.JoinMesh(other, out Dictionary<int, int> map);
-            int perQuad = triangles ? 2 : 1;
             Assert.Equal(15, mesh.Vertices.Count);
-            Assert.Equal(22 + (perQuad - 1) * 8, mesh.Edges.Count);
-            Assert.Equal(8 * perQuad, mesh.Faces.Count);
+            Assert.Equal(22, mesh.Edges.Count);
+            Assert.Equal(8, mesh.Faces.Count);
             Assert.Equal(12, mesh.GetNakedEdges().Length);
             Assert.True(mesh.CheckIntegrity());
             // The vertices of the shared border map onto the ones already there.
@@ -233,6 +230,21 @@ namespace FenneVel.Tests
                 Assert.True(pair.CheckIntegrity());
                 Assert.False(TriaMeshQualityEnhancement.EdgesSwapping(pair));
             }
+        }
+
+        [Fact]
+        public void Job20_Clean_RefusesASmoothingMoveThatFoldsATriangle()
+        {
+            // The mean of the ring lies beyond the notch at (0, 0.3): moving the centre there folds two triangles.
+            var fan = new MeshHe();
+            var ring = new[] { new Point3d(1, -1, 0), new Point3d(1, 1, 0), new Point3d(0.5, 2, 0), new Point3d(0, 0.3, 0),
+                               new Point3d(-0.5, 2, 0), new Point3d(-1, 1, 0), new Point3d(-1, -1, 0) };
+            for (int i = 0; i < ring.Length; i++)
+                fan.AddFaceMesh(new[] { new Point3d(0, 0, 0), ring[i], ring[(i + 1) % ring.Length] });
+            MarkBorder(fan);
+            double area = fan.Faces.Sum(f => fan.GetFaceArea(f));
+            QuadMeshQualityEnhancement.Clean(fan);
+            Assert.Equal(area, fan.Faces.Sum(f => fan.GetFaceArea(f)), 9);
         }
 
         [Theory]

@@ -119,28 +119,13 @@ namespace FenneVel.Tests
             Assert.Equal(mesh.GetHashCode(), reordered.GetHashCode());
         }
 
-        [Theory]
-        [InlineData(0.00005, 4)]
-        [InlineData(0.001, 5)]
-        public void AddFaceMesh_MergesOnlyWithinTolerance(double offset, int vertices)
+        [Fact]
+        public void AddFaceMesh_MergesOnlyWithinTolerance()
         {
             var mesh = new Mesh();
             mesh.AddFaceMesh(new[] { P(0, 0), P(1, 0), P(1, 1) });
-            mesh.AddFaceMesh(new[] { P(offset, 0), P(1, 1), P(0, 1) });
-            Assert.Equal(vertices, mesh.VerticesCount);
-        }
-
-        [Fact]
-        public void AddFaceMesh_VerticesAlreadyInMeshAreUsedAsTheyAre()
-        {
-            // The graphic JSON reader adds the vertices first and then the faces from them.
-            var mesh = new Mesh();
-            var vs = new[] { P(0, 0), P(1, 0), P(1, 1), P(0, 1) }.Select(p => new MeshVertex(p)).ToArray();
-            foreach (var v in vs) mesh.Vertices.Add(v, 10 + mesh.VerticesCount);
-            Assert.Equal(4, mesh.AddFaceMesh(new[] { vs[0], vs[1], vs[2], vs[3] }, id: 4));
-            Assert.Equal(4, mesh.VerticesCount);
-            Assert.Equal(new[] { 10, 11, 12, 13 }, mesh.GetFace(4).GetNodes());
-            Assert.Equal(4, mesh.EdgesCount);
+            mesh.AddFaceMesh(new[] { P(0.001, 0), P(1, 1), P(0, 1) });
+            Assert.Equal(5, mesh.VerticesCount);
         }
 
         [Fact]

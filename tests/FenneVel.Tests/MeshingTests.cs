@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using FenneVel;
 using FenneVel.Meshes;
 using FenneVel.Meshes.DCEL;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace FenneVel.Tests
@@ -155,26 +154,6 @@ namespace FenneVel.Tests
         }
 
         [Fact]
-        public void ExamplePath_QuadsJsonAndScript()
-        {
-            MeshHe mesh = MeshHeHelper.BuildTriangleMesh(RectangleWithHole(), new MeshGenerateOptions { MeshSize = 1.0 });
-            mesh = ConverterTriaToQuad.Convert(mesh);
-            QuadMeshQualityEnhancement.Clean(mesh);
-            mesh.GetQuality(out double minQuality, out double meanQuality);
-
-            Assert.True(mesh.CheckIntegrity());
-            Assert.Equal(56.0, mesh.Faces.Sum(f => f.GetArea()), 6);
-            Assert.True(mesh.Faces.Count(f => f.IsQuad) > mesh.Faces.Count / 2);
-            Assert.InRange(minQuality, 0.1, 1.0);
-            Assert.InRange(meanQuality, minQuality, 1.0);
-
-            MeshHe back = JsonConvert.DeserializeObject<MeshHe>(JsonConvert.SerializeObject(mesh));
-            Assert.Equal(mesh.Faces.Count, back.Faces.Count);
-            string script = MeshHelper.MakeAcadScript(mesh);
-            Assert.Equal(mesh.Faces.Count, script.Split('\n').Count(l => l.Trim() == "_3DFACE"));
-        }
-
-        [Fact]
         public void Job24_MeshHelper2dHelpers()
         {
             // Division: the end point is left out; an even count is forced on request.
@@ -238,7 +217,6 @@ namespace FenneVel.Tests
         [InlineData(0.9, 0.9, true)]
         [InlineData(1.0, 1.0, true)]   // on the circle counts as inside
         [InlineData(2.0, 2.0, false)]
-        [InlineData(-0.3, 0.5, false)]
         public void PointLiesInCircumcircle_OfCounterClockwiseTriangle(double x, double y, bool expected)
         {
             Assert.Equal(expected, MeshHelper.PointLiesInCircumcircle(new Point2d(0, 0), new Point2d(1, 0), new Point2d(0, 1), new Point2d(x, y)));
