@@ -138,6 +138,26 @@ namespace FenneVel.Tests
             Assert.Equal(VertexAt(mesh, 2, 1).Id, map[VertexAt(other, 2, 1).Id]);
         }
 
+        [Fact]
+        public void Job17_AddFace_FoldAndClosedCube()
+        {
+            // Two quads folded at a right angle along their shared edge.
+            var fold = new MeshHe();
+            fold.AddFaceMesh(new[] { new Point3d(1, 1, 0), new Point3d(4, 1, 0), new Point3d(4, 3, 0), new Point3d(1, 3, 0) });
+            fold.AddFaceMesh(new[] { new Point3d(4, 1, 0), new Point3d(1, 1, 0), new Point3d(1, 1, 2.5), new Point3d(4, 1, 2.5) });
+            Assert.Equal(6, fold.GetNakedEdges().Length);
+            Assert.True(fold.CheckIntegrity());
+
+            // A unit cube of six outward quads, corner k at (k & 1, k >> 1 & 1, k >> 2).
+            var cube = new Mesh();
+            foreach (var f in new[] { new[] { 0, 2, 3, 1 }, new[] { 4, 5, 7, 6 }, new[] { 0, 1, 5, 4 }, new[] { 2, 6, 7, 3 }, new[] { 0, 4, 6, 2 }, new[] { 1, 3, 7, 5 } })
+                cube.AddFaceMesh(f.Select(k => new Point3d(k & 1, k >> 1 & 1, k >> 2)).ToArray());
+            var closed = new MeshHe(cube);
+            Assert.Equal(12, closed.Edges.Count);
+            Assert.All(closed.Edges, e => Assert.True(e.LeftFace != null && e.RightFace != null));
+            Assert.True(closed.CheckIntegrity());
+        }
+
         [Theory]
         [InlineData(new[] { 0, 3, 1, 2 }, 0)]
         [InlineData(new[] { 3, 0, 2, 1 }, 0)]

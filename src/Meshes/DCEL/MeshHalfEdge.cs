@@ -206,7 +206,8 @@ namespace FenneVel.Meshes.DCEL
                 return;
             }
             // The half edge goes right after its clockwise neighbour, the one reached by the
-            // largest counterclockwise turn from this direction.
+            // largest counterclockwise turn from this direction among those with no face on their
+            // side, so it lands in a free sector of the vertex.
             double angle = CalculateDirectionAngle(destinationPoint, orthogonalDirection);
             MeshHalfEdge clockwise = null;
             double maxTurn = double.MinValue;
@@ -215,7 +216,7 @@ namespace FenneVel.Meshes.DCEL
                 double turn = he.CalculateDirectionAngle(null, orthogonalDirection) - angle;
                 if (turn < 0)
                     turn += 2 * Math.PI;
-                if (turn > maxTurn)
+                if (he.IncidentFace == null && turn > maxTurn)
                 {
                     maxTurn = turn;
                     clockwise = he;

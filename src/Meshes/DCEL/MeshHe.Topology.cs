@@ -61,8 +61,9 @@ namespace FenneVel.Meshes.DCEL
 
         /// <summary>
         /// Adds a face on vertices of this mesh. The half edges run from each vertex to the next;
-        /// the missing edges are ordered around their vertices by angle in the plane of the face,
-        /// which closes the loop counterclockwise around the face normal.
+        /// the missing edges go into a sector of their vertices with no face, chosen by angle in the
+        /// plane of the face where there are several, which closes the loop counterclockwise around
+        /// the face normal.
         /// </summary>
         private MeshFaceHe AddFace(MeshVertexHe[] vertices, int id)
         {
