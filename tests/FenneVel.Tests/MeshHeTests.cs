@@ -70,6 +70,17 @@ namespace FenneVel.Tests
         }
 
         [Fact]
+        public void Job14_Json_ReadMeshGivesNewIdsAboveTheStoredOnes()
+        {
+            var strip = Grid(3, 1);
+            strip.RemoveFace(strip.Faces.GetElementById(1));
+            var back = JsonConvert.DeserializeObject<MeshHe>(JsonConvert.SerializeObject(strip));
+            back.AddFaceMesh(new[] { new Point3d(3, 0, 0), new Point3d(4, 0, 0), new Point3d(4, 1, 0), new Point3d(3, 1, 0) });
+            Assert.Equal(new[] { 0, 2, 3 }, back.Faces.Select(f => f.Id));
+            Assert.True(((MeshHe)back.Clone()).CheckIntegrity());
+        }
+
+        [Fact]
         public void Job17_Topology_BuildConvertCloneRenumber()
         {
             var mesh = Grid(2, 2);

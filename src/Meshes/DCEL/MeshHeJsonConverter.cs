@@ -46,18 +46,16 @@ internal class MeshHeJsonConverter : JsonConverter<MeshHe?> {
         MeshEdgeHe[] edges = new MeshEdgeHe[ne];
         MeshFaceHe[] faces = new MeshFaceHe[nf];
         // All objects are created up front so the later passes can link them to each other,
-        // whatever order the JSON lists them in.
+        // whatever order the JSON lists them in; each joins the mesh with its stored Id, so the
+        // next automatic Id comes after all of them.
         if (nv > 0) {
             for (int i = 0; i < nv; i++) vertices[i] = new MeshVertexHe();
-            result.Vertices.AddRange(vertices);
         }
         if (ne > 0) {
             for (int i = 0; i < ne; i++) edges[i] = new MeshEdgeHe();
-            result.Edges.AddRange(edges);
         }
         if (nf > 0) {
             for (int i = 0; i < nf; i++) faces[i] = new MeshFaceHe();
-            result.Faces.AddRange(faces);
         }
 
         // Vertices
@@ -71,8 +69,8 @@ internal class MeshHeJsonConverter : JsonConverter<MeshHe?> {
 
         foreach (var jv in dataVertices.Children()) {
             var v = vertices[j++];
-            // Without an "Id" the vertex keeps the Id it got on creation.
-            v.Id = jv.SelectToken("Id")?.Value<int>() ?? v.Id;
+            // Without an "Id" the vertex takes the next automatic Id.
+            result.Vertices.Add(v, jv.SelectToken("Id")?.Value<int>() ?? -1);
             verticesMap[v.Id] = v;
 
             var m = jv.SelectToken("M");
@@ -106,7 +104,7 @@ internal class MeshHeJsonConverter : JsonConverter<MeshHe?> {
         foreach (var je in dataEdges.Children()) {
             var edge = edges[e++];
             // Unlike vertices and faces, an edge with no "Id" throws here.
-            edge.Id = je.SelectToken("Id").Value<int>();
+            result.Edges.Add(edge, je.SelectToken("Id").Value<int>());
             // Both half edges are registered under their own Ids as soon as the edge Id is set, so
             // vertices and faces read later can refer to them.
             halfEdgesMap[edge.LeftHe.Id] = edge.LeftHe;
@@ -144,7 +142,7 @@ internal class MeshHeJsonConverter : JsonConverter<MeshHe?> {
 
         foreach (var jf in dataFaces.Children()) {
             var face = faces[f++];
-            face.Id = jf.SelectToken("Id")?.Value<int>() ?? face.Id;
+            result.Faces.Add(face, jf.SelectToken("Id")?.Value<int>() ?? -1);
             facesMap[face.Id] = face;
 
             var jMiddleVertices = jf.SelectToken("$.MiddleVertices");
