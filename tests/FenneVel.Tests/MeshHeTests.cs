@@ -216,6 +216,18 @@ namespace FenneVel.Tests
         }
 
         [Fact]
+        public void Job19_GetUnmodifiedAllTriangular_LeavesTrianglesAsTheyAre()
+        {
+            var mixed = Grid(1, 1);
+            mixed.AddFaceMesh(new[] { new Point3d(1, 0, 0), new Point3d(3, 0, 0), new Point3d(1, 2, 0) });
+            var triangles = ConverterTriaToQuad.GetUnmodifiedAllTriangular(mixed);
+            Assert.Equal(3, triangles.Faces.Count);
+            Assert.All(triangles.Faces, f => Assert.True(f.IsTriangle));
+            Assert.Equal(3, triangles.Faces.Sum(f => triangles.GetFaceArea(f)), 9);
+            Assert.True(triangles.CheckIntegrity());
+        }
+
+        [Fact]
         public void Job20_QualityEnhancement_CleanAndEdgesSwapping()
         {
             // Two quads that share two sides: their common vertex has two edges only.

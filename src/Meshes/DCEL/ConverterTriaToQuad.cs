@@ -502,8 +502,8 @@ namespace FenneVel.Meshes.DCEL
             // The work is done on a clone, so the mesh passed in is left as it is.
             var mesh = (MeshHe)quadrangularMesh.Clone();
             // Faces are walked in reverse, so triangles added to the end of the list by each split
-            // are not visited again.
-            foreach (var quad in Enumerable.Reverse<MeshFaceHe>(mesh.Faces))
+            // are not visited again; only quads are split.
+            foreach (var quad in Enumerable.Reverse<MeshFaceHe>(mesh.Faces).Where(f => f.IsQuad))
                 mesh.ConvertQuadrilateralInTwoTriangle(quad, function);
             return mesh;
         }
