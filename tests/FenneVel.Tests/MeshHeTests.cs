@@ -367,6 +367,15 @@ namespace FenneVel.Tests
         }
 
         [Fact]
+        public void Job21_DivideEdgeInVertex_RefusedOnAQuadLeavesTheMesh()
+        {
+            var quad = Grid(1, 1);
+            Assert.False(quad.DivideEdgeInVertex(quad.Edges.First()));
+            Assert.Equal((4, 4, 1), (quad.Vertices.Count, quad.Edges.Count, quad.Faces.Count));
+            Assert.True(quad.CheckIntegrity());
+        }
+
+        [Fact]
         public void Job22_AveragePlaneAndShape()
         {
             // A 3 x 3 grid without its centre, tilted about the X axis.

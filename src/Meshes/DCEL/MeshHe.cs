@@ -792,7 +792,6 @@ namespace FenneVel.Meshes.DCEL
             // The default new vertex sits at the midpoint of the edge and takes the mark of the
             // edge.
             if (vertex == null) vertex = new MeshVertexHe(0.5 * (edge.Origin.Point + edge.Destination.Point), edge.MarkEdge);
-            Vertices.Add(vertex);
 
             var ca = edge.LeftHe;
             var ab = ca.Next;
@@ -808,10 +807,9 @@ namespace FenneVel.Meshes.DCEL
             var D = vertex;
             var faceA = edge.LeftFace;
             var faceB = edge.RightFace;
-            // The check for non-triangle faces follows the vertex being added to Vertices, so a
-            // false return here still leaves that vertex in the mesh.
             if (faceA != null && !faceA.IsTriangle) return false;
             if (faceB != null && !faceB.IsTriangle) return false;
+            Vertices.Add(vertex);
             //careful: generate continous loop WITHOUT boundary
             // devo rimuovere le referenze dai vertici degli spigoli di che verranno cancellati
             var oldEdge = edge;
