@@ -70,6 +70,17 @@ namespace FenneVel.Tests
         }
 
         [Fact]
+        public void Job14_Json_ReadMeshGivesNewIdsAboveTheStoredOnes()
+        {
+            var strip = Grid(3, 1);
+            strip.RemoveFace(strip.Faces.GetElementById(1));
+            var back = JsonConvert.DeserializeObject<MeshHe>(JsonConvert.SerializeObject(strip));
+            back.AddFaceMesh(new[] { new Point3d(3, 0, 0), new Point3d(4, 0, 0), new Point3d(4, 1, 0), new Point3d(3, 1, 0) });
+            Assert.Equal(new[] { 0, 2, 3 }, back.Faces.Select(f => f.Id));
+            Assert.True(((MeshHe)back.Clone()).CheckIntegrity());
+        }
+
+        [Fact]
         public void Job17_Topology_BuildConvertCloneRenumber()
         {
             var mesh = Grid(2, 2);
@@ -135,6 +146,26 @@ namespace FenneVel.Tests
             Assert.Equal(VertexAt(mesh, 2, 1).Id, map[VertexAt(other, 2, 1).Id]);
         }
 
+        [Fact]
+        public void Job17_AddFace_FoldAndClosedCube()
+        {
+            // Two quads folded at a right angle along their shared edge.
+            var fold = new MeshHe();
+            fold.AddFaceMesh(new[] { new Point3d(1, 1, 0), new Point3d(4, 1, 0), new Point3d(4, 3, 0), new Point3d(1, 3, 0) });
+            fold.AddFaceMesh(new[] { new Point3d(4, 1, 0), new Point3d(1, 1, 0), new Point3d(1, 1, 2.5), new Point3d(4, 1, 2.5) });
+            Assert.Equal(6, fold.GetNakedEdges().Length);
+            Assert.True(fold.CheckIntegrity());
+
+            // A unit cube of six outward quads, corner k at (k & 1, k >> 1 & 1, k >> 2).
+            var cube = new Mesh();
+            foreach (var f in new[] { new[] { 0, 2, 3, 1 }, new[] { 4, 5, 7, 6 }, new[] { 0, 1, 5, 4 }, new[] { 2, 6, 7, 3 }, new[] { 0, 4, 6, 2 }, new[] { 1, 3, 7, 5 } })
+                cube.AddFaceMesh(f.Select(k => new Point3d(k & 1, k >> 1 & 1, k >> 2)).ToArray());
+            var closed = new MeshHe(cube);
+            Assert.Equal(12, closed.Edges.Count);
+            Assert.All(closed.Edges, e => Assert.True(e.LeftFace != null && e.RightFace != null));
+            Assert.True(closed.CheckIntegrity());
+        }
+
         [Theory]
         [InlineData(new[] { 0, 3, 1, 2 }, 0)]
         [InlineData(new[] { 3, 0, 2, 1 }, 0)]
@@ -178,6 +209,18 @@ namespace FenneVel.Tests
             Assert.Equal(2 * count, triangles.Faces.Count);
             Assert.All(triangles.Faces, f => Assert.True(f.IsTriangle));
             Assert.Equal(nx * ny, triangles.Faces.Sum(f => triangles.GetFaceArea(f)), 9);
+            Assert.True(triangles.CheckIntegrity());
+        }
+
+        [Fact]
+        public void Job19_GetUnmodifiedAllTriangular_LeavesTrianglesAsTheyAre()
+        {
+            var mixed = Grid(1, 1);
+            mixed.AddFaceMesh(new[] { new Point3d(1, 0, 0), new Point3d(3, 0, 0), new Point3d(1, 2, 0) });
+            var triangles = ConverterTriaToQuad.GetUnmodifiedAllTriangular(mixed);
+            Assert.Equal(3, triangles.Faces.Count);
+            Assert.All(triangles.Faces, f => Assert.True(f.IsTriangle));
+            Assert.Equal(3, triangles.Faces.Sum(f => triangles.GetFaceArea(f)), 9);
             Assert.True(triangles.CheckIntegrity());
         }
 
@@ -333,6 +376,15 @@ namespace FenneVel.Tests
             Assert.Equal((7, edges + 1 + sides, faces + sides), (mesh.Vertices.Count, mesh.Edges.Count, mesh.Faces.Count));
             Assert.Equal(naked, mesh.GetNakedEdges().Length);
             Assert.True(mesh.CheckIntegrity());
+        }
+
+        [Fact]
+        public void Job21_DivideEdgeInVertex_RefusedOnAQuadLeavesTheMesh()
+        {
+            var quad = Grid(1, 1);
+            Assert.False(quad.DivideEdgeInVertex(quad.Edges.First()));
+            Assert.Equal((4, 4, 1), (quad.Vertices.Count, quad.Edges.Count, quad.Faces.Count));
+            Assert.True(quad.CheckIntegrity());
         }
 
         [Fact]
