@@ -230,7 +230,7 @@ namespace FenneVel
                 if (sz.X < -2.0 * offeset && sz.Y < -2.0 * offeset)
                 {
                     _min = cp;
-                    _max = cp;
+                    _max = new Point2d(cp);
                 }
                 else if (sz.X < -2.0 * offeset)
                 {

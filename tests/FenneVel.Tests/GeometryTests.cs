@@ -52,6 +52,20 @@ namespace FenneVel.Tests
         }
 
         [Fact]
+        public void Job2_Box2d_CollapsedByOffsetKeepsTwoCorners()
+        {
+            var box = new BoundingBox2d(new Point2d(0, 0), new Point2d(4, 2));
+            box.Offset(-3);
+            Assert.Equal((new Point2d(2, 1), new Point2d(2, 1)), (box.Min, box.Max));
+            box.Offset(1);
+            Assert.Equal((new Point2d(1, 0), new Point2d(3, 2)), (box.Min, box.Max));
+
+            box.Offset(-3);
+            box.Update(10, 10);
+            Assert.Equal((new Point2d(2, 1), new Point2d(10, 10)), (box.Min, box.Max));
+        }
+
+        [Fact]
         public void Job2_Box2d_ResetKeepsNoSharedOrigin()
         {
             // Reset stores Point2d.Origin in both corners and Update moves them in place.
