@@ -152,7 +152,7 @@ namespace FenneVel
         /// Initializes a new instance of the <see cref="Circle2d"/> class.
         /// </summary>
         /// <param name="circle">The circle<see cref="Circle2d"/></param>
-        public Circle2d(Circle2d circle) : this(circle.Center, circle.Radius)
+        public Circle2d(Circle2d circle) : this(new Point2d(circle.Center), circle.Radius)
         {
 
         }

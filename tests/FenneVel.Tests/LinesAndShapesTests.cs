@@ -58,6 +58,16 @@ namespace FenneVel.Tests
         }
 
         [Fact]
+        public void Job3_Circle_MovingACloneLeavesTheOriginal()
+        {
+            var circle = new Circle2d(new Point2d(1, 1), 2);
+            var clone = (Circle2d)circle.Clone();
+            clone.Move(5, 0, 0);
+            Assert.Equal(new Point2d(6, 1), clone.Center);
+            Assert.Equal(new Point2d(1, 1), circle.Center);
+        }
+
+        [Fact]
         public void Job4_Cylinder_WrapsAndUnwrapsPointThroughItsFrame()
         {
             var axisZ = new Vector3d(0, 1, 1);
