@@ -124,7 +124,10 @@ namespace FenneVel.Collections
                 {
                     node = node.Next;
                 }
+                _map.Remove(node.Value);
                 node.Value = value;
+                _map[value] = node;
+                _maxId = Math.Max(value.Id, _maxId);
             }
         }
         public int Add(T item)

@@ -77,6 +77,19 @@ namespace FenneVel.Tests
         }
 
         [Fact]
+        public void Job8_LinkedList_SetterKeepsMapAndMaxId()
+        {
+            var list = new MeshBaseLinkedList<MeshFace>();
+            var old = new MeshFace(0, 1, 2);
+            list.Add(old);
+            var face = new MeshFace(1, 2, 3) { Id = 7 };
+            list[0] = face;
+            Assert.True(list.Contains(face) && !list.Contains(old));
+            Assert.False(list.Remove(old));
+            Assert.Equal(8, list.Add(new MeshFace(2, 3, 4)));
+        }
+
+        [Fact]
         public void Job9_BuildAndCopy()
         {
             Mesh mesh = TwoTriangles();
