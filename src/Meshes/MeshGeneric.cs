@@ -336,6 +336,7 @@ namespace FenneVel.Meshes
         public int AddVolumeMesh(TVertex[] vertices)
         {
             int[] ids = _vertices.AddRange(vertices);
+            VertexBVH = null;//the hierarchy lacks the new vertices
 
             //crate edges
             int count = vertices.Length / 2;

@@ -132,6 +132,17 @@ namespace FenneVel.Tests
             Assert.Equal(mesh.GetHashCode(), reordered.GetHashCode());
         }
 
+        [Fact]
+        public void Job9_AddVertexAfterAddVolumeMeshFindsItsCorner()
+        {
+            Mesh mesh = TwoTriangles();
+            mesh.FindNeighbours(P(0, 0), 0.1);
+            mesh.AddVolumeMesh(new[] { P(0, 0, 1), P(1, 0, 1), P(0, 1, 1), P(0, 0, 2), P(1, 0, 2), P(0, 1, 2) }
+                .Select(p => new MeshVertex(p)).ToArray());
+            Assert.Equal(5, mesh.AddVertex(new MeshVertex(P(1, 0, 1))));
+            Assert.Equal(10, mesh.VerticesCount);
+        }
+
         [Theory]
         [InlineData(0.00005, 4)]
         [InlineData(0.001, 5)]
