@@ -1367,6 +1367,8 @@ namespace FenneVel.Meshes
             _edges = res.Edges;
             _faces = res.Faces;
             _volumes = res.Volumes;
+            VertexBVH = null;//reset
+            FaceBVH = null;//reset
         }
 
         /// <summary>

@@ -308,6 +308,17 @@ namespace FenneVel.Tests
         }
 
         [Fact]
+        public void Job13_NeighboursAfterCutFindTheCutVertices()
+        {
+            Mesh mesh = TwoTriangles(2);
+            mesh.FindNeighbours(P(0, 0), 0.1);
+            mesh.UpdateFaceBVH();
+            mesh.Cut(new Line2d(new Point2d(1, -1), new Point2d(1, 3)));
+            Assert.Single(mesh.FindNeighbours(P(1, 1), 0.1));
+            Assert.Null(mesh.FaceBVH);
+        }
+
+        [Fact]
         public void SphereBVH_FindsWhatABruteForceSearchFinds()
         {
             var random = new Random(7);
