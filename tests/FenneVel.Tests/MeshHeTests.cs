@@ -119,6 +119,19 @@ namespace FenneVel.Tests
             Assert.True(mesh.CheckIntegrity());
         }
 
+        [Fact]
+        public void Job17_RemoveVertex_DropsHierarchiesSoTheFaceCanBeAddedAgain()
+        {
+            var mesh = Grid(2, 1, true);
+            mesh.UpdateVertexBVH();
+            mesh.UpdateFaceBVH();
+            mesh.RemoveVertex(VertexAt(mesh, 2, 0));
+            Assert.Null(mesh.FaceBVH);
+            mesh.AddFaceMesh(new[] { new Point3d(1, 0, 0), new Point3d(2, 0, 0), new Point3d(2, 1, 0) });
+            Assert.Equal((6, 4), (mesh.Vertices.Count, mesh.Faces.Count));
+            Assert.True(mesh.CheckIntegrity());
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]

@@ -434,6 +434,7 @@ namespace FenneVel.Meshes.DCEL
             {
                 face.Detach();
                 Faces.Remove(face);
+                FaceBVH = null;//reset
             }
         }
 
@@ -468,6 +469,7 @@ namespace FenneVel.Meshes.DCEL
                 var edges = vertex.GetAllAroundHalfEdgeEnumerator().Select(he => he.Edge).ToArray();
                 for (int i = 0; i < edges.Length; i++) RemoveEdge(edges[i]);
                 Vertices.Remove(vertex);
+                VertexBVH = null;//reset
             }
         }
         #endregion Private Methods  
