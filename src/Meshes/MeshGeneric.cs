@@ -1031,9 +1031,9 @@ namespace FenneVel.Meshes
         /// <returns>Area della faccia</returns>
         public double FaceArea(TFace face)
         {
-            double a = Vertices[face.A].Point.SquareDistanceTo(Vertices[face.B].Point);
-            double b = Vertices[face.A].Point.SquareDistanceTo(Vertices[face.C].Point);
-            double c = Vertices[face.B].Point.SquareDistanceTo(Vertices[face.C].Point);
+            double a = _vertices.GetElementById(face.A).Point.SquareDistanceTo(_vertices.GetElementById(face.B).Point);
+            double b = _vertices.GetElementById(face.A).Point.SquareDistanceTo(_vertices.GetElementById(face.C).Point);
+            double c = _vertices.GetElementById(face.B).Point.SquareDistanceTo(_vertices.GetElementById(face.C).Point);
             // This is Heron's formula written with squared side lengths a, b, c: area = √(4bc − (b
             // + c − a)²) / 4. For A(0,0,0), B(3,0,0), C(0,4,0): a = 9, b = 16, c = 25, 4·25·16 =
             // 1600, (25 + 16 − 9)² = 1024, √576 / 4 = 6. Rounding on a near-flat triangle can make
@@ -1042,8 +1042,8 @@ namespace FenneVel.Meshes
 
             if (face.IsQuad)
             {
-                double e = Vertices[face.A].Point.SquareDistanceTo(Vertices[face.D].Point);
-                double d = Vertices[face.C].Point.SquareDistanceTo(Vertices[face.D].Point);
+                double e = _vertices.GetElementById(face.A).Point.SquareDistanceTo(_vertices.GetElementById(face.D).Point);
+                double d = _vertices.GetElementById(face.C).Point.SquareDistanceTo(_vertices.GetElementById(face.D).Point);
 
                 // A quad is split along diagonal AC into ABC and ACD, and the two areas are
                 // summed; the result is only exact for planar, convex quads.
@@ -1552,9 +1552,9 @@ namespace FenneVel.Meshes
         //private methods
         private void checkFacesIntersections(in TFace f, ref Dictionary<Point3d, IMeshBase> intersections, in bool stopAtFirstIntersection, double tolerance, in Line3d SemiRayLocal)
         {
-            Point3d pA = _vertices[f.A].Point;
-            Point3d pB = _vertices[f.B].Point;
-            Point3d pC = _vertices[f.C].Point;
+            Point3d pA = _vertices.GetElementById(f.A).Point;
+            Point3d pB = _vertices.GetElementById(f.B).Point;
+            Point3d pC = _vertices.GetElementById(f.C).Point;
 
             // Only the triangle A, B, C of the face is tested, and t > 0 keeps only hits strictly
             // ahead of the ray start, so a hit exactly at the start is ignored.

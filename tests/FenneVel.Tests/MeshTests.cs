@@ -200,6 +200,13 @@ namespace FenneVel.Tests
         }
 
         [Fact]
+        public void Job10_FaceAreaOfRenumberedCopy()
+        {
+            var renumbered = new Mesh(TwoTriangles(2), true);
+            Assert.Equal(2, renumbered.FaceArea(renumbered.Faces[1]), 9);
+        }
+
+        [Fact]
         public void Job11_TransformAndCut()
         {
             Mesh mesh = TwoTriangles(2);
@@ -288,6 +295,14 @@ namespace FenneVel.Tests
             mesh.AddFaceMesh(new[] { P(0, 0, 1), P(2, 0, 1), P(2, 2, 1) });
             var all = mesh.GetIntersectionWihtSemiInfiniteRay(down, false);
             Assert.Equal(new[] { 0.0, 1.0 }, all.Keys.Select(p => Math.Round(p.Z, 9)).OrderBy(z => z));
+        }
+
+        [Fact]
+        public void Job12_RayQueryOnRenumberedCopy()
+        {
+            var renumbered = new Mesh(TwoTriangles(2), true);
+            var hit = renumbered.GetIntersectionWihtSemiInfiniteRay(new Line3d(P(1.5, 0.5, 5), P(1.5, 0.5, 4)));
+            Assert.True(hit.Keys.Single().DistanceTo(P(1.5, 0.5, 0)) < 1e-9);
         }
 
         [Fact]
