@@ -1556,13 +1556,14 @@ namespace FenneVel.Meshes
             Point3d pB = _vertices.GetElementById(f.B).Point;
             Point3d pC = _vertices.GetElementById(f.C).Point;
 
-            // Only the triangle A, B, C of the face is tested, and t > 0 keeps only hits strictly
-            // ahead of the ray start, so a hit exactly at the start is ignored.
-            if (Plane.GetIntersectionTriangleWihtRay(in pA, in pB, in pC, SemiRayLocal.Start, SemiRayLocal.End, out _, out _, out double t, out Point3d pI) && t > 0)
+            // The triangle A, B, C is tested, and for a quad also A, C, D; t > 0 keeps only hits
+            // strictly ahead of the ray start, so a hit exactly at the start is ignored.
+            if ((Plane.GetIntersectionTriangleWihtRay(in pA, in pB, in pC, SemiRayLocal.Start, SemiRayLocal.End, out _, out _, out double t, out Point3d pI) && t > 0)
+                || (f.IsQuad && Plane.GetIntersectionTriangleWihtRay(in pA, in pC, _vertices.GetElementById(f.D).Point, SemiRayLocal.Start, SemiRayLocal.End, out _, out _, out t, out pI) && t > 0))
             {
-                // Dictionary.Add throws if the same intersection point is already a key, e.g. when
-                // a vertex hit was recorded earlier at that point.
-                intersections.Add(pI, f);
+                // A point already recorded, e.g. at a vertex or edge hit, is not added again.
+                if (!intersections.ContainsKey(pI))
+                    intersections.Add(pI, f);
             }
         }
 

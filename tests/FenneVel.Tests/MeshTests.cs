@@ -305,6 +305,17 @@ namespace FenneVel.Tests
             Assert.True(hit.Keys.Single().DistanceTo(P(1.5, 0.5, 0)) < 1e-9);
         }
 
+        [Theory]
+        [InlineData(0.5, 1.2)]
+        [InlineData(1, 0)]
+        public void Job12_AllHitsOnQuadKeepOnePointPerHit(double x, double y)
+        {
+            var mesh = new Mesh();
+            mesh.AddFaceMesh(new[] { P(0, 0), P(2, 0), P(2, 1.5), P(0, 1.5) });
+            var all = mesh.GetIntersectionWihtSemiInfiniteRay(new Line3d(P(x, y, 5), P(x, y, 4)), false);
+            Assert.Equal(P(x, y), all.Keys.Single());
+        }
+
         [Fact]
         public void Job13_Neighbours()
         {
