@@ -77,6 +77,19 @@ namespace FenneVel.Tests
         }
 
         [Fact]
+        public void Job8_LinkedList_SetterKeepsMapAndMaxId()
+        {
+            var list = new MeshBaseLinkedList<MeshFace>();
+            var old = new MeshFace(0, 1, 2);
+            list.Add(old);
+            var face = new MeshFace(1, 2, 3) { Id = 7 };
+            list[0] = face;
+            Assert.True(list.Contains(face) && !list.Contains(old));
+            Assert.False(list.Remove(old));
+            Assert.Equal(8, list.Add(new MeshFace(2, 3, 4)));
+        }
+
+        [Fact]
         public void Job9_BuildAndCopy()
         {
             Mesh mesh = TwoTriangles();
@@ -120,6 +133,17 @@ namespace FenneVel.Tests
         }
 
         [Fact]
+        public void Job9_AddVertexAfterAddVolumeMeshFindsItsCorner()
+        {
+            Mesh mesh = TwoTriangles();
+            mesh.FindNeighbours(P(0, 0), 0.1);
+            mesh.AddVolumeMesh(new[] { P(0, 0, 1), P(1, 0, 1), P(0, 1, 1), P(0, 0, 2), P(1, 0, 2), P(0, 1, 2) }
+                .Select(p => new MeshVertex(p)).ToArray());
+            Assert.Equal(5, mesh.AddVertex(new MeshVertex(P(1, 0, 1))));
+            Assert.Equal(10, mesh.VerticesCount);
+        }
+
+        [Fact]
         public void AddFaceMesh_MergesOnlyWithinTolerance()
         {
             var mesh = new Mesh();
@@ -158,6 +182,13 @@ namespace FenneVel.Tests
             triangle.GetQuality(out double min, out double mean);
             Assert.Equal(2 * Math.Sqrt(3) * 12 / 50, min, 12);
             Assert.Equal(min, mean, 12);
+        }
+
+        [Fact]
+        public void Job10_FaceAreaOfRenumberedCopy()
+        {
+            var renumbered = new Mesh(TwoTriangles(2), true);
+            Assert.Equal(2, renumbered.FaceArea(renumbered.Faces[1]), 9);
         }
 
         [Fact]
@@ -252,6 +283,25 @@ namespace FenneVel.Tests
         }
 
         [Fact]
+        public void Job12_RayQueryOnRenumberedCopy()
+        {
+            var renumbered = new Mesh(TwoTriangles(2), true);
+            var hit = renumbered.GetIntersectionWihtSemiInfiniteRay(new Line3d(P(1.5, 0.5, 5), P(1.5, 0.5, 4)));
+            Assert.True(hit.Keys.Single().DistanceTo(P(1.5, 0.5, 0)) < 1e-9);
+        }
+
+        [Theory]
+        [InlineData(0.5, 1.2)]
+        [InlineData(1, 0)]
+        public void Job12_AllHitsOnQuadKeepOnePointPerHit(double x, double y)
+        {
+            var mesh = new Mesh();
+            mesh.AddFaceMesh(new[] { P(0, 0), P(2, 0), P(2, 1.5), P(0, 1.5) });
+            var all = mesh.GetIntersectionWihtSemiInfiniteRay(new Line3d(P(x, y, 5), P(x, y, 4)), false);
+            Assert.Equal(P(x, y), all.Keys.Single());
+        }
+
+        [Fact]
         public void Job13_Neighbours()
         {
             Mesh mesh = TwoTriangles();
@@ -266,6 +316,17 @@ namespace FenneVel.Tests
             mesh.UpdateFaceBVH();
             Assert.Equal(new[] { 0, 1 }, mesh.FaceBVH.GetIntersections(P(1.5, 1.5), 0.01).OrderBy(i => i));
             Assert.Empty(mesh.FaceBVH.GetIntersections(P(4, 1.5), 0.2));
+        }
+
+        [Fact]
+        public void Job13_NeighboursAfterCutFindTheCutVertices()
+        {
+            Mesh mesh = TwoTriangles(2);
+            mesh.FindNeighbours(P(0, 0), 0.1);
+            mesh.UpdateFaceBVH();
+            mesh.Cut(new Line2d(new Point2d(1, -1), new Point2d(1, 3)));
+            Assert.Single(mesh.FindNeighbours(P(1, 1), 0.1));
+            Assert.Null(mesh.FaceBVH);
         }
 
         [Fact]
