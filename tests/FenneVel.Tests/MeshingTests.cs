@@ -114,6 +114,30 @@ namespace FenneVel.Tests
         }
 
         [Fact]
+        public void Job18_MinAngleIsMetBesideKeptEdgesExceptAtASharperCorner()
+        {
+            // No corner of the pentagon or of its holes is sharper than twice MinAngle.
+            var options = new MeshGenerateOptions { MeshSize = 5, MinAngle = 20 * Math.PI / 180 };
+            var shape = new Shape2d();
+            shape.Fill.Points = Enumerable.Range(0, 5).Select(k => new Point3d(6 * Math.Cos((0.5 + 0.4 * k) * Math.PI), 6 * Math.Sin((0.5 + 0.4 * k) * Math.PI), 0)).ToArray();
+            shape.Holes = new[]
+            {
+                new Polygon3d { Points = new[] { new Point3d(-3, -1, 0), new Point3d(-1, -1, 0), new Point3d(-1, 1, 0), new Point3d(-3, 1, 0) } },
+                new Polygon3d { Points = new[] { new Point3d(1, -1, 0), new Point3d(3, -1, 0), new Point3d(2, 1, 0) } },
+            };
+            MeshHe mesh = MeshHeHelper.BuildTriangleMesh(shape, options);
+            Assert.All(mesh.Faces, f => Assert.True(MeshHelper.GetMinAngle(f.GetVertices()) >= options.MinAngle));
+
+            // A 10 degree corner is left as it is, and refinement ends instead of splitting ever closer to it.
+            var wedge = new Shape2d();
+            wedge.Fill.Points = new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10 * Math.Cos(Math.PI / 18), 10 * Math.Sin(Math.PI / 18), 0) };
+            options.MeshSize = 1;
+            mesh = MeshHeHelper.BuildTriangleMesh(wedge, options);
+            Assert.True(mesh.Vertices.Count < 100);
+            Assert.All(mesh.Faces.Where(f => MeshHelper.GetMinAngle(f.GetVertices()) < options.MinAngle), f => Assert.Contains(f.GetVertices(), v => v.X == 0 && v.Y == 0));
+        }
+
+        [Fact]
         public void Refinement_StopsAtMaxVerticesCount()
         {
             var options = new MeshGenerateOptions { MeshSize = 1.0, MaxVerticesCount = 60, Smooth = false };

@@ -14,11 +14,16 @@ namespace FenneVel.Meshes.DCEL
         /// largest circumcircles first, until no triangle qualifies or the mesh holds
         /// options.MaxVerticesCount vertices. The bound on the circumradius keeps every edge of an
         /// accepted triangle within sqrt(2) * MeshSize, about MeshSize on average.
-        /// A centre inside the diametral circle of a boundary or internal boundary edge is not
-        /// inserted: an edge longer than sqrt(2) * MeshSize, which no accepted triangle can have,
-        /// is split at its middle instead (both halves keep its mark) and the triangle is tried
-        /// again; a shorter one stays whole, as do the triangles whose centre falls outside the
-        /// shape, in a hole or too close to a vertex.
+        /// A centre inside the diametral circle of a boundary or internal boundary edge, or off the
+        /// mesh (the walk to it leaves through such an edge), is not inserted: the edge is split at
+        /// its middle instead (both halves keep its mark) and the triangle is tried again, if it is
+        /// longer than sqrt(2) * MeshSize, which no accepted triangle can have, or if the triangle
+        /// is under MinAngle and the middle is at least clearance (see IsRefinable) away from the
+        /// vertices on kept edges at the edge's ends. Otherwise the triangle stays, as do those
+        /// whose centre falls too close to a vertex. Short of MaxVerticesCount, every triangle
+        /// thus ends at MinAngle or more, for a MinAngle up to about 20 degrees, except near a
+        /// corner where kept edges meet at less than twice MinAngle, whose triangles are left as
+        /// they are: splits there would come ever closer to the corner and never end.
         /// </summary>
         private static void AddVerticesInCircumcircle(Shape2d shape, MeshHe mesh, MeshGenerateOptions options)
         {
@@ -33,13 +38,17 @@ namespace FenneVel.Meshes.DCEL
                 if (!IsRefinable(face, options, out Circle2d circumcircle, out double clearance))
                     continue;
                 Point2d centre = circumcircle.Center;
-                MeshFaceHe containingFace = FindContainingFace2d(mesh, face, centre);
+                MeshFaceHe containingFace = FindContainingFace2d(mesh, face, centre, out MeshEdgeHe exitEdge);
                 MeshVertexHe vertex;
                 if (!CanInsertCircumcentre(shape, containingFace, centre, clearance, options, out MeshEdgeHe encroachedEdge))
                 {
-                    if (encroachedEdge == null || encroachedEdge.Length <= Math.Sqrt(2.0) * options.MeshSize)
+                    encroachedEdge ??= exitEdge;
+                    if (encroachedEdge == null)
                         continue;
                     vertex = new MeshVertexHe(0.5 * (encroachedEdge.Origin.Point + encroachedEdge.Destination.Point), encroachedEdge.MarkEdge);
+                    if (encroachedEdge.Length <= Math.Sqrt(2.0) * options.MeshSize && (MeshHelper.GetMinAngle(face.GetVertices()) >= options.MinAngle
+                        || new[] { encroachedEdge.Origin, encroachedEdge.Destination }.SelectMany(end => end.GetAllAroundHalfEdgeEnumerator()).Any(he => !he.Edge.IsFree && MeshHelper.Distance(he.Destination, vertex) < clearance)))
+                        continue;
                     mesh.DivideEdgeInVertex(encroachedEdge, vertex);
                     TriaMeshQualityEnhancement.EdgesSwappingAroundVertex(vertex);
                     EnqueueIfRefinable(queue, face, options);
@@ -77,7 +86,8 @@ namespace FenneVel.Meshes.DCEL
         /// circumradius for a triangle too large, the shortest edge for one only too sharp. The
         /// latter keeps angle refinement from making ever shorter edges; it lets through the
         /// triangles under 30 degrees, whose circumradius exceeds their shortest edge, so angles
-        /// much above that may not be reached.
+        /// much above that may not be reached. The middle of a short kept edge split for a triangle
+        /// too sharp is held to the same clearance from the vertices on kept edges at its ends.
         /// </summary>
         private static bool IsRefinable(MeshFaceHe face, MeshGenerateOptions options, out Circle2d circumcircle, out double clearance)
         {

@@ -13,8 +13,14 @@ namespace FenneVel.Meshes.DCEL
             return randomBool ? value2 : value1;
         }
 
-        public static MeshFaceHe FindContainingFace2d(MeshHe mesh, MeshFaceHe startingFace, IPoint2d point)
+        public static MeshFaceHe FindContainingFace2d(MeshHe mesh, MeshFaceHe startingFace, IPoint2d point) => FindContainingFace2d(mesh, startingFace, point, out _);
+
+        /// <summary>
+        /// exitEdge is the edge through which a walk that steps out of the mesh leaves it.
+        /// </summary>
+        private static MeshFaceHe FindContainingFace2d(MeshHe mesh, MeshFaceHe startingFace, IPoint2d point, out MeshEdgeHe exitEdge)
         {
+            exitEdge = null;
             // Quad faces are refused because the walk below reads exactly three half-edges per
             // face.
             if (mesh == null || startingFace == null || point == null || startingFace.IsQuad)
@@ -22,6 +28,7 @@ namespace FenneVel.Meshes.DCEL
                 return null;
             }
             MeshFaceHe face = startingFace;
+            MeshHalfEdge crossed = null;
             int kiter = 0;
             // The walk is capped at one step per face. It returns null once the cap is reached, or
             // once it steps across an edge that has no face on its far side.
@@ -57,11 +64,11 @@ namespace FenneVel.Meshes.DCEL
                     if (numNeg == 1)
                     {
                         if (s1 < 0)
-                            face = hb.Twin.IncidentFace;
+                            crossed = hb;
                         else if (s2 < 0)
-                            face = hc.Twin.IncidentFace;
+                            crossed = hc;
                         else
-                            face = ha.Twin.IncidentFace;
+                            crossed = ha;
                     }
                     else if (numNeg == 2)
                     {
@@ -70,11 +77,11 @@ namespace FenneVel.Meshes.DCEL
                         // of faces.
                         bool chooseARandom = ChooseRandom(true, false);
                         if (s1 < 0 && s2 < 0)
-                            face = chooseARandom ? hb.Twin.IncidentFace : hc.Twin.IncidentFace;
+                            crossed = chooseARandom ? hb : hc;
                         else if (s1 < 0 && s3 < 0)
-                            face = chooseARandom ? hb.Twin.IncidentFace : ha.Twin.IncidentFace;
+                            crossed = chooseARandom ? hb : ha;
                         else
-                            face = chooseARandom ? hc.Twin.IncidentFace : ha.Twin.IncidentFace;
+                            crossed = chooseARandom ? hc : ha;
                     }
                     else
                     {
@@ -82,9 +89,12 @@ namespace FenneVel.Meshes.DCEL
                         // orientation.
                         throw new NotSupportedException("Unexpected result in internal triangle point control.");
                     }
+                    face = crossed.Twin.IncidentFace;
                 }
             }
             while (face != null && kiter < kiterMax);
+            if (face == null)
+                exitEdge = crossed.Edge;
             return null;
         }
 
