@@ -1031,9 +1031,12 @@ namespace FenneVel.Meshes
         /// <returns>Area della faccia</returns>
         public double FaceArea(TFace face)
         {
-            double a = _vertices.GetElementById(face.A).Point.SquareDistanceTo(_vertices.GetElementById(face.B).Point);
-            double b = _vertices.GetElementById(face.A).Point.SquareDistanceTo(_vertices.GetElementById(face.C).Point);
-            double c = _vertices.GetElementById(face.B).Point.SquareDistanceTo(_vertices.GetElementById(face.C).Point);
+            Point3d pA = _vertices.GetElementById(face.A).Point;
+            Point3d pB = _vertices.GetElementById(face.B).Point;
+            Point3d pC = _vertices.GetElementById(face.C).Point;
+            double a = pA.SquareDistanceTo(pB);
+            double b = pA.SquareDistanceTo(pC);
+            double c = pB.SquareDistanceTo(pC);
             // This is Heron's formula written with squared side lengths a, b, c: area = √(4bc − (b
             // + c − a)²) / 4. For A(0,0,0), B(3,0,0), C(0,4,0): a = 9, b = 16, c = 25, 4·25·16 =
             // 1600, (25 + 16 − 9)² = 1024, √576 / 4 = 6. Rounding on a near-flat triangle can make
@@ -1042,8 +1045,9 @@ namespace FenneVel.Meshes
 
             if (face.IsQuad)
             {
-                double e = _vertices.GetElementById(face.A).Point.SquareDistanceTo(_vertices.GetElementById(face.D).Point);
-                double d = _vertices.GetElementById(face.C).Point.SquareDistanceTo(_vertices.GetElementById(face.D).Point);
+                Point3d pD = _vertices.GetElementById(face.D).Point;
+                double e = pA.SquareDistanceTo(pD);
+                double d = pC.SquareDistanceTo(pD);
 
                 // A quad is split along diagonal AC into ABC and ACD, and the two areas are
                 // summed; the result is only exact for planar, convex quads.
