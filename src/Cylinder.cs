@@ -84,6 +84,7 @@ namespace FenneVel
         #region Constructors
         public Cylinder()
         {
+            Origin = Point3d.Origin;
             Radius = 1;
             AxisZ = Vector3d.ZAxis;
             AxisX = Vector3d.XAxis;

@@ -71,6 +71,11 @@ namespace FenneVel.Tests
             AssertPoint(0.0, 2.0, 0.5, frame.ToLocal(wrapped));
             Point3d back = cylinder.UnwrapCilinderToPlane(wrapped);
             AssertPoint(onPlane.X, onPlane.Y, onPlane.Z, back);
+
+            // The default cylinder stands at the origin, so it can be moved.
+            var unit = new Cylinder();
+            unit.Move(1, 2, 3);
+            AssertPoint(1, 2, 3, unit.Origin);
         }
 
         [Theory]
