@@ -51,6 +51,7 @@ namespace FenneVel.Collections
             while (node != null)
             {
                 _map[node.Value] = node;
+                _maxId = Math.Max(node.Value.Id, _maxId);
                 node = node.Next;
             }
         }
@@ -139,8 +140,10 @@ namespace FenneVel.Collections
                 item.Id = _maxId + 1;
             }
             var node = new LinkedListNode<T>(item);
+            // The map holds one node per instance, so adding an instance already in the list
+            // throws before the list changes.
+            _map.Add(item, node); // Store in dictionary for O(1) lookup
             _collection.AddLast(node);
-            _map[item] = node; // Store in dictionary for O(1) lookup
             // Explicit ids are kept as given; _maxId only tracks the largest seen.
             _maxId = Math.Max(item.Id, _maxId);
             return item.Id;

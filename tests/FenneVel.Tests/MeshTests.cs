@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using FenneVel;
 using FenneVel.BVH;
@@ -77,7 +78,7 @@ namespace FenneVel.Tests
         }
 
         [Fact]
-        public void Job8_LinkedList_SetterKeepsMapAndMaxId()
+        public void Job8_LinkedList_SetterAddAndReadBackKeepMapAndMaxId()
         {
             var list = new MeshBaseLinkedList<MeshFace>();
             var old = new MeshFace(0, 1, 2);
@@ -87,6 +88,20 @@ namespace FenneVel.Tests
             Assert.True(list.Contains(face) && !list.Contains(old));
             Assert.False(list.Remove(old));
             Assert.Equal(8, list.Add(new MeshFace(2, 3, 4)));
+
+            // The same instance is not added twice, so one Remove takes it out.
+            Assert.Throws<ArgumentException>(() => list.Add(face));
+            Assert.True(list.Remove(face) && !list.Contains(face));
+
+            // Read back from its serialized list, the next automatic id is above the stored ones.
+            var info = new SerializationInfo(typeof(MeshBaseLinkedList<MeshFace>), new FormatterConverter());
+            list.GetObjectData(info, default);
+            Assert.Equal(9, new ReadBack(info).Add(new MeshFace(3, 4, 5)));
+        }
+
+        private class ReadBack : MeshBaseLinkedList<MeshFace>
+        {
+            public ReadBack(SerializationInfo info) : base(info, default) { }
         }
 
         [Fact]
