@@ -105,6 +105,8 @@ namespace FenneVel.Tests
             Assert.Equal(Nodes(mesh), Nodes(clone));
             VertexAt(clone, 1, 1).Point.X = 5;
             Assert.Equal(1, VertexAt(mesh, 1, 1).X);
+            // A face not yet linked to half edges differs from a linked one.
+            Assert.False(new MeshFaceHe() == clone.Faces.First());
 
             mesh.RemoveFace(mesh.Faces.First());
             mesh.RemoveVertex(VertexAt(mesh, 0, 0));

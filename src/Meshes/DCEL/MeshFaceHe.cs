@@ -334,9 +334,7 @@ namespace FenneVel.Meshes.DCEL
         {
             if (ReferenceEquals(this, other))
                 return true;
-            // He is dereferenced directly, so comparing a detached face with a non-null face
-            // throws.
-            return other != null && Type == other.Type && He.Equals(other.He) &&
+            return other != null && Type == other.Type && Equals(He, other.He) &&
                 ((MiddleVertices == null && other.MiddleVertices == null) ||
                 (MiddleVertices != null && other.MiddleVertices != null && MiddleVertices.SequenceEqual(other.MiddleVertices)));
         }
