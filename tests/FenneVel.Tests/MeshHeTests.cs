@@ -106,7 +106,7 @@ namespace FenneVel.Tests
             VertexAt(clone, 1, 1).Point.X = 5;
             Assert.Equal(1, VertexAt(mesh, 1, 1).X);
             // A face not yet linked to half edges differs from a linked one.
-            Assert.False(new MeshFaceHe() == clone.Faces.First());
+            Assert.False(new MeshFaceHe(MeshElementType.Quad4) == clone.Faces.First());
 
             mesh.RemoveFace(mesh.Faces.First());
             mesh.RemoveVertex(VertexAt(mesh, 0, 0));
