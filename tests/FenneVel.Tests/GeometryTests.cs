@@ -150,6 +150,13 @@ namespace FenneVel.Tests
             Assert.Equal(-1, new AngleComparer(Vector3d.XAxis).Compare(y, Vector3d.ZAxis));
             // Vectors pointing the same way are ordered by length.
             Assert.Equal(1, new AngleComparer().Compare(new Vector3d(2, 0, 0), x));
+
+            // All around the circle the order starts at the X axis, and opposite vectors keep
+            // one order whichever comes first.
+            var around = new List<Vector3d> { -y, new Vector3d(-1, -1, 0), -x, y, new Vector3d(1, -1, 0), x };
+            around.Sort(new AngleComparer());
+            Assert.Equal(new[] { 0.0, 90, 180, 225, 270, 315 }, around.Select(v => Math.Round((Math.Atan2(v.Y, v.X) * 180 / Math.PI + 360) % 360)));
+            Assert.Equal(-new AngleComparer().Compare(-x, x), new AngleComparer().Compare(x, -x));
         }
     }
 }

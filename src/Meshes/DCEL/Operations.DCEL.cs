@@ -111,10 +111,14 @@ namespace FenneVel.Meshes.DCEL
                 vy = new Vector2d(y * _XVersor, y * _YVersor);
             }
 
-            // The sign of the 2D cross product tells which vector comes first by rotation; for
-            // example, with the default settings (1,0) against (0,1) gives cross 1 times -1, so
-            // the result is -1.
-            var cross = _clockwise * (vx ^ vy);
+            // A vector lies in the first half turn [0, PI) from the in-plane X axis or in the
+            // second [PI, 2 PI). Vectors in different halves are ordered by half; within one half
+            // the sign of the 2D cross product tells which comes first by rotation, so the order
+            // holds all around the circle. For example, with the default settings (1,0) against
+            // (0,1) gives cross 1 times -1, so the result is -1.
+            int hx = vx.Y < 0 || (vx.Y == 0 && vx.X < 0) ? 1 : 0;
+            int hy = vy.Y < 0 || (vy.Y == 0 && vy.X < 0) ? 1 : 0;
+            var cross = _clockwise * (hx != hy ? hy - hx : vx ^ vy);
             int factor;
             if (_ortoIsZNegative)
                 factor = -1;
@@ -142,8 +146,7 @@ namespace FenneVel.Meshes.DCEL
                 return 0;
             }
 
-            // Opposite collinear vectors always report the first argument as smaller, so the
-            // ordering of such pairs depends on argument order.
+            // Not reached by nonzero vectors: opposite ones lie in different halves.
             return -1;
         }
     }
