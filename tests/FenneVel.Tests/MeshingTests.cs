@@ -96,6 +96,11 @@ namespace FenneVel.Tests
             MeshVertexHe corner = mesh.Vertices.First(v => v.X == 0 && v.Y == 0);
             Assert.False(MeshHeHelper.FindContainingFace2d(mesh, corner, new Point2d(-1, -1), out MeshFaceHe outside, out _));
             Assert.Null(outside);
+            // A point on an edge away from the start vertex is given as that edge.
+            MeshEdgeHe far = mesh.Edges.First(e => e.LeftFace != null && e.RightFace != null && e.Origin.X > 3 && e.Destination.X > 3);
+            var middle = (Point2d)(0.5 * (far.Origin.Point + far.Destination.Point));
+            Assert.True(MeshHeHelper.FindContainingFace2d(mesh, corner, middle, out MeshFaceHe onEdge, out MeshEdgeHe edge));
+            Assert.True(onEdge == null && edge == far);
         }
 
         [Fact]

@@ -167,14 +167,19 @@ namespace FenneVel.Meshes.DCEL
             if (startingFace == null)
                 startingFace = faces[0];
 
-            // The walk accepts zero coordinates, so a point on an edge found here comes back as a
-            // face and not as containingEdge.
+            // The walk accepts zero coordinates, so a point on an edge of the face it finds is
+            // given as that edge, as for the faces around the start vertex.
             containingFace = FindContainingFace2d(mesh, startingFace, point);
 
             if (containingFace == null)
             {
                 return false;
             }
+            MeshVertexHe[] w = containingFace.GetVertices();
+            (double t1, double t2, double t3) = MeshHelper.TriangleAreaCoordinate2d(w[0], w[1], w[2], point);
+            containingEdge = Math.Abs(t1) < tol ? containingFace.He.Next.Edge : Math.Abs(t2) < tol ? containingFace.He.Prev.Edge : Math.Abs(t3) < tol ? containingFace.He.Edge : null;
+            if (containingEdge != null)
+                containingFace = null;
             return true;
         }
 
