@@ -5,6 +5,7 @@ using Galreren.Utilities.Extensions;
 using Galreren.Utilities.Maths;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -1492,9 +1493,9 @@ namespace FenneVel.Meshes
             foreach (var v in cmtVertex)
             {
                 sb.AppendLine("-TESTO");
-                sb.AppendLine(string.Format("{0},{1},{2}", v.X, v.Y, v.Z));
-                sb.AppendLine(string.Format("{0}", textHeight));
-                sb.AppendLine(string.Format("{0}", textOrientation));
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", v.X, v.Y, v.Z));
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0}", textHeight));
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0}", textOrientation));
                 sb.AppendLine(string.Format("P_{0}", v.Id));
             }
 
@@ -1515,12 +1516,12 @@ namespace FenneVel.Meshes
                 var vs = mesh.GetFaceVertices(f);
 
                 sb.AppendLine("_3DFACE");
-                sb.AppendLine(string.Format("{0},{1},{2}", vs[0].X, vs[0].Y, vs[0].Z));
-                sb.AppendLine(string.Format("{0},{1},{2}", vs[1].X, vs[1].Y, vs[1].Z));
-                sb.AppendLine(string.Format("{0},{1},{2}", vs[2].X, vs[2].Y, vs[2].Z));
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", vs[0].X, vs[0].Y, vs[0].Z));
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", vs[1].X, vs[1].Y, vs[1].Z));
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", vs[2].X, vs[2].Y, vs[2].Z));
                 if (vs.Length > 3 && vs[3] != null)
                 {
-                    sb.AppendLine(string.Format("{0},{1},{2}", vs[3].X, vs[3].Y, vs[3].Z));
+                    sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", vs[3].X, vs[3].Y, vs[3].Z));
                 }
                 else
                 {
@@ -1553,8 +1554,8 @@ namespace FenneVel.Meshes
                 var v1 = mesh.GetVertex(e.B);
 
                 sb.AppendLine("_LINE");
-                sb.AppendLine(string.Format("{0},{1},{2}", v0.X, v0.Y, v0.Z));
-                sb.AppendLine(string.Format("{0},{1},{2}", v1.X, v1.Y, v1.Z));
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", v0.X, v0.Y, v0.Z));
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", v1.X, v1.Y, v1.Z));
                 // The empty line ends each _LINE command after its two points.
                 sb.AppendLine("");
             }

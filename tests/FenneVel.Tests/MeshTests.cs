@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
@@ -406,6 +407,14 @@ namespace FenneVel.Tests
 
             string lines = MeshHelper.MakeAcadScriptEdges(mesh, mesh.GetNakedEdges());
             Assert.Equal(6, Regex.Matches(lines, "_LINE").Count);
+
+            // A decimal comma of the user's culture would read as another separator.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("it-IT");
+            mesh.Move(new Vector3d(0.5, 0, 0));
+            string moved = MeshHelper.MakeAcadScript(mesh, new[] { mesh.Faces[2] });
+            CultureInfo.CurrentCulture = culture;
+            Assert.Contains(Environment.NewLine + "1.5,0,0" + Environment.NewLine, moved);
         }
 
         [Fact]
