@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using FenneVel;
 using FenneVel.Meshes;
 using FenneVel.Meshes.DCEL;
@@ -225,6 +226,30 @@ namespace FenneVel.Tests
             Assert.All(triangles.Faces, f => Assert.True(f.IsTriangle));
             Assert.Equal(nx * ny, triangles.Faces.Sum(f => triangles.GetFaceArea(f)), 9);
             Assert.True(triangles.CheckIntegrity());
+        }
+
+        [Fact]
+        public void Job19_Convert_EndsWhenNoTriangleCanPair()
+        {
+            // A fan of five triangles: every border half edge has its apex inside, and parity
+            // refuses both merges.
+            var fan = new MeshHe();
+            for (int i = 0; i < 5; i++)
+                fan.AddFaceMesh(new[] { new Point3d(0, 0, 0), new Point3d(Math.Cos(0.4 * Math.PI * i), Math.Sin(0.4 * Math.PI * i), 0),
+                    new Point3d(Math.Cos(0.4 * Math.PI * (i + 1)), Math.Sin(0.4 * Math.PI * (i + 1)), 0) });
+            MarkBorder(fan);
+            // A quadrilateral whose merges leave a triangle with only quads and the border around it.
+            var shape = new Shape2d();
+            shape.Fill.Points = new[] { new Point3d(6, 0, 0), new Point3d(-2, 4, 0), new Point3d(-4, -2, 0), new Point3d(1, -3, 0) };
+            MeshHe lone = MeshHeHelper.BuildTriangleMesh(shape, new MeshGenerateOptions { MeshSize = 2, InitialMeshOnly = true });
+            foreach (var mesh in new[] { fan, lone })
+            {
+                double area = mesh.Faces.Sum(f => f.GetArea());
+                var convert = Task.Run(() => ConverterTriaToQuad.Convert(mesh));
+                Assert.True(convert.Wait(TimeSpan.FromSeconds(10)));
+                Assert.True(convert.Result.CheckIntegrity());
+                Assert.Equal(area, convert.Result.Faces.Sum(f => f.GetArea()), 9);
+            }
         }
 
         [Fact]

@@ -261,8 +261,9 @@ namespace FenneVel.Meshes.DCEL
             BuildInitialFront();
 
             // Each pass either merges two triangles, splits one at its centroid and merges, or
-            // moves the head of the front to the back. Nothing here stops a loop where every front
-            // half-edge is moved back.
+            // moves the head of the front to the back. Once every front half-edge has been moved
+            // back in a row, nothing can change any more, and the triangles left stay.
+            int movedBack = 0;
             while (_front.Count > 0)
             {
                 MeshHalfEdge heAB, heBC, heCD, heDA;
@@ -295,11 +296,24 @@ namespace FenneVel.Meshes.DCEL
                 vertC = heAB.Next.Destination;
                 vertD = heCC.Origin;
 
+                // A merge or a split needs a triangle across BC or DA. A triangle with neither has
+                // nothing to pair with, now or later, so it goes to the back like one not
+                // convertible at the moment.
+                bool triaBC = heBCTwin.IncidentFace?.IsTriangle == true, triaDA = heDATwin.IncidentFace?.IsTriangle == true;
+                if (!triaBC && !triaDA)
+                {
+                    if (++movedBack > _front.Count) break;
+                    _front.RemoveAt(0);
+                    _front.Add(heAB);
+                    continue;
+                }
+
 
 
                 if (vertC.Front)
                 {
-                    if (heDA.Front) // AD & AC quad. Algorithm 5 part A.
+                    movedBack = 0;
+                    if (heDA.Front && triaBC) // AD & AC quad. Algorithm 5 part A.
                     {
                         // An even count to D means the pairing leaves an even number of front
                         // segments on each side. An odd count would leave a remainder that can
@@ -327,7 +341,7 @@ namespace FenneVel.Meshes.DCEL
                         }
                     }
 
-                    if (heBC.Front) // AC & BC quad. Algorithm 5 part B.
+                    if (heBC.Front && triaDA) // AC & BC quad. Algorithm 5 part B.
                     {
                         if (!vertF.Front || CountFrontSegmentToVertexClockwise(heAB, vertF, _meshHe.Edges.Count) % 2 == 0)
                         {
@@ -388,6 +402,8 @@ namespace FenneVel.Meshes.DCEL
                         if (seg1 % 2 == 0 && seg2 % 2 == 0) strategyE2A = true;
                     }
 
+                    strategyC2F &= triaDA;
+                    strategyE2A &= triaBC;
                     if (strategyC2F & strategyE2A)
                     {
                         var ap1 = (Point2d)vertA.Point;
@@ -418,16 +434,20 @@ namespace FenneVel.Meshes.DCEL
                     else
                     {
                         // Not convertible at the moment. Send to the back of the queue.
+                        if (++movedBack > _front.Count) break;
                         _front.RemoveAt(0);
                         _front.Add(heAB);
                         continue;
                     }
                 }
+                movedBack = 0;
 
                 // A strategy picked above is dropped when its quad would have a flat or reflex
-                // constrained corner; control then falls to the centroid cases.
+                // constrained corner; control then falls to the centroid cases, which split the
+                // triangle across DA (fromCenter) or across BC, whichever is a triangle.
                 if (strategyA2C) strategyA2C = !IsDistortedQuadOnBoundary(heAB, heBC, hebf, hebd);
                 if (strategyB2D) strategyB2D = !IsDistortedQuadOnBoundary(heAB, heCD, heCC, heDA);
+                fromCenter = !triaBC || (fromCenter && triaDA);
 
                 if (strategyA2C)
                 {
