@@ -257,8 +257,10 @@ namespace FenneVel.Meshes.DCEL
             Vector3d heDir = destinationPointOverride == null ? Direction : (Vector3d)(destinationPointOverride - Origin.Point);
             if (orthogonalDirection == null && originDirection == null)
             {
-                // With no plane given, the angle is taken in the XY plane and falls in (-PI, PI].
-                return Math.Atan2(heDir.Y, heDir.X);
+                // With no plane given, the angle is taken in the XY plane; a negative Atan2 is
+                // turned into the same direction in [0, 2*PI).
+                double angleXY = Math.Atan2(heDir.Y, heDir.X);
+                return angleXY < 0 ? angleXY + 2 * Math.PI : angleXY;
             }
             Vector3d normal = orthogonalDirection ?? Vector3d.ZAxis, heOrigin = originDirection;
             if (originDirection == null)
@@ -273,9 +275,10 @@ namespace FenneVel.Meshes.DCEL
             heOrigin = crossOrigin ^ normal;
             heOrigin.Unitize();
             double dotHeOrigin = heDir * heOrigin;
-            // The angle comes from the components on the two plane axes, so it spans (-PI, PI]
-            // like Atan2.
-            return Math.Atan2(heDir * crossOrigin, dotHeOrigin);
+            // The angle comes from the components on the two plane axes, and is taken in
+            // [0, 2*PI) as above.
+            double angle = Math.Atan2(heDir * crossOrigin, dotHeOrigin);
+            return angle < 0 ? angle + 2 * Math.PI : angle;
         }
 
         /// <summary>Gets the next front he either on the border or defining the front.</summary>.
