@@ -422,6 +422,8 @@ namespace FenneVel.Meshes
                     // split segment, so a segment can be split repeatedly, once per nearby
                     // internal point.
                     path.Insert(i + 1, projectedPt);
+                    // A path compared with itself has its nearest point moved on by the insert.
+                    if (path == internalPath && idx > i) idx++;
 
                     // Default spacing equals the gap between the two paths, so elements across the
                     // gap are about as wide as they are tall.
