@@ -309,7 +309,6 @@ namespace FenneVel.Meshes.DCEL
                 }
 
 
-
                 if (vertC.Front)
                 {
                     movedBack = 0;
