@@ -229,7 +229,7 @@ namespace FenneVel.Tests
         }
 
         [Fact]
-        public void Job19_Convert_EndsWhenNoTriangleCanPair()
+        public async Task Job19_Convert_EndsWhenNoTriangleCanPair()
         {
             // A fan of five triangles: every border half edge has its apex inside, and parity
             // refuses both merges.
@@ -245,10 +245,9 @@ namespace FenneVel.Tests
             foreach (var mesh in new[] { fan, lone })
             {
                 double area = mesh.Faces.Sum(f => f.GetArea());
-                var convert = Task.Run(() => ConverterTriaToQuad.Convert(mesh));
-                Assert.True(convert.Wait(TimeSpan.FromSeconds(10)));
-                Assert.True(convert.Result.CheckIntegrity());
-                Assert.Equal(area, convert.Result.Faces.Sum(f => f.GetArea()), 9);
+                MeshHe quads = await Task.Run(() => ConverterTriaToQuad.Convert(mesh)).WaitAsync(TimeSpan.FromSeconds(10));
+                Assert.True(quads.CheckIntegrity());
+                Assert.Equal(area, quads.Faces.Sum(f => f.GetArea()), 9);
             }
         }
 
