@@ -95,7 +95,9 @@ namespace FenneVel.Tests
             Assert.True(list.Remove(face) && !list.Contains(face));
 
             // Read back from its serialized list, the next automatic id is above the stored ones.
+#pragma warning disable SYSLIB0050 // the list is read back through its ISerializable constructor
             var info = new SerializationInfo(typeof(MeshBaseLinkedList<MeshFace>), new FormatterConverter());
+#pragma warning restore SYSLIB0050
             list.GetObjectData(info, default);
             Assert.Equal(9, new ReadBack(info).Add(new MeshFace(3, 4, 5)));
         }
